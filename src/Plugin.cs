@@ -276,10 +276,10 @@ namespace VorpalBlade
                 { VorpalDescToken.TrimStart('$'), VorpalDesc + UpgradeStationLine() },
                 { FreyrNameToken.TrimStart('$'), FreyrName },
                 { FreyrDescToken.TrimStart('$'), FreyrDesc },
-                { EpicLootIntegration.UniqueNameToken.TrimStart('$'), FreyrName },
-                { EpicLootIntegration.FightsNameToken.TrimStart('$'), "Fights on Its Own: thrown, it strikes every enemy within {0:0.#} m" },
-                { EpicLootIntegration.FightsDescToken.TrimStart('$'), "Freyr's sword fought by itself in a wise hand. Throw it, and it strikes every enemy around where it lands." },
-                { EpicLootIntegration.UniqueDescToken.TrimStart('$'), "The sword that fought on its own in a wise hand. Freyr paid it to Skírnir for Gerðr, and will face Surtr without it. You will not make his mistake." }
+                { EpicLootIntegration.LegendaryNameToken.TrimStart('$'), FreyrName },
+                { FightsOnItsOwn.DisplayToken.TrimStart('$'), "Fights on Its Own: thrown, it strikes every enemy within {0:0.#} m" },
+                { FightsOnItsOwn.DescToken.TrimStart('$'), "Freyr's sword fought by itself in a wise hand. Throw it, and it strikes every enemy around where it lands." },
+                { EpicLootIntegration.LegendaryDescToken.TrimStart('$'), "The sword that fought on its own in a wise hand. Freyr paid it to Skírnir for Gerðr, and will face Surtr without it. You will not make his mistake." }
             });
         }
 
@@ -437,7 +437,7 @@ namespace VorpalBlade
             }
         }
 
-        private static void SetupCommon(ItemDrop.ItemData.SharedData s, SE_Vorpal se)
+        internal static void SetupCommon(ItemDrop.ItemData.SharedData s, SE_Vorpal se)
         {
             // An embedded icon takes priority. Without one, the base icon is tinted, and a missing
             // or empty icon array gives null instead of an error. The icons are replaced only when
