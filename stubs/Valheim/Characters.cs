@@ -199,10 +199,9 @@ public class Player : Humanoid
         Message(MessageHud.MessageType.Center, "Welcome to the tenth world");
     }
 
-    // Runs every frame on the game loop.
+    // Runs every frame on the game loop; the plugins hook it.
     public void Update()
     {
-        if (m_currentHealth <= 0f && !m_dead) m_currentHealth = GetMaxHealth();
     }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)

@@ -103,7 +103,7 @@ public static class VanillaData
         VisEquipment visual = player.AddComponent<VisEquipment>();
         visual.m_rightHand = Child(player, "RightHand").transform;
         visual.m_backMelee = Child(player, "BackMelee").transform;
-        player.AddComponent<Player>();
+        player.AddComponent<Player>().m_health = 200f;
 
         AddRecipe("SwordSilver", "forge", 3, ("Silver", 40, 20));
         AddRecipe("SwordBlackmetal", "forge", 4, ("BlackMetal", 20, 10));
