@@ -31,18 +31,33 @@ namespace Tests
 
         internal static Player Player => Player.m_localPlayer;
 
-        internal static string Run(params string[] lines)
+        internal static string Run(params string[] lines) => Capture(() =>
+        {
+            foreach (string line in lines) Program.Execute(line);
+        });
+
+        // What the game and the log printed while this ran.
+        internal static string Capture(Action act)
         {
             int mark = Output.ToString().Length;
-            foreach (string line in lines) Program.Execute(line);
+            act();
             return Output.ToString().Substring(mark);
         }
 
-        // An empty inventory and a world with no Freyr's sword forged.
+        // An empty inventory, no creatures, and a world with no Freyr's sword forged.
         internal static void Fresh()
         {
             Player.GetInventory().RemoveAll();
+            foreach (Character c in Character.GetAllCharacters().Where(c => !(c is Player)).ToList()) UnityEngine.Object.Destroy(c.gameObject);
+            InventoryGui.instance.Hide();
             Run("vorpal_lock reset", "wait 2.5");
+        }
+
+        // An enchanted Vorpal Sword L3 forged into Freyr's at the Black forge.
+        internal static ItemDrop.ItemData ForgeFreyr()
+        {
+            Run("vorpal_give 3", "enchant SwordVorpal Legendary", "vorpal_mats freyr", "spawn Guck", "station blackforge 3", "craft SwordFreyrsVorpal", "wait 1");
+            return Item("SwordFreyrsVorpal");
         }
 
         internal static ItemDrop.ItemData Item(string prefab) =>
@@ -56,7 +71,7 @@ namespace Tests
     {
         private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
         private static readonly string StartDll = Path.Combine(Root, "example", "bin",
-            new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name, "net10.0", "Start.dll");
+            new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name, "net10.0", "Start.dll");
         private static int s_port = 24000 + Environment.ProcessId % 1000 * 10;
 
         // A game folder whose config file starts with these lines.
