@@ -5,28 +5,6 @@ using UnityEngine;
 
 namespace EpicLoot.MagicItemEffects
 {
-    // The projectiles that carry a thrown magic weapon, and who threw it.
-    internal static class ThrownMagicWeapons
-    {
-        internal struct Throw
-        {
-            public ItemDrop.ItemData Weapon;
-            public Character Thrower;
-        }
-
-        internal static readonly Dictionary<Projectile, Throw> Flying = new Dictionary<Projectile, Throw>();
-        internal static readonly Dictionary<Projectile, Throw> PendingRecalls = new Dictionary<Projectile, Throw>();
-
-        // Destroyed projectiles compare equal to null; their throws are over.
-        internal static void Prune()
-        {
-            foreach (Projectile gone in Flying.Keys.Where(p => p == null).ToList())
-            {
-                Flying.Remove(gone);
-            }
-        }
-    }
-
     public static class Throwable_Humanoid_StartAttack_Patch
     {
         // The secondary attack of a Throwable weapon becomes the flint spear's throw, made with this weapon.
@@ -80,13 +58,11 @@ namespace EpicLoot.MagicItemEffects
     {
         public static void Postfix(Attack __instance)
         {
-            if (__instance.m_weapon == null || __instance.m_lastProjectile == null || !__instance.m_weapon.HasMagicEffect(MagicEffectType.Throwable))
+            // The thrown weapon rides the projectile, to fall or come back where it hits.
+            if (__instance.m_weapon != null && __instance.m_lastProjectile != null && __instance.m_weapon.HasMagicEffect(MagicEffectType.Throwable))
             {
-                return;
+                __instance.m_lastProjectile.m_spawnItem = __instance.m_weapon;
             }
-            ThrownMagicWeapons.Prune();
-            ThrownMagicWeapons.Flying[__instance.m_lastProjectile] = new ThrownMagicWeapons.Throw { Weapon = __instance.m_weapon, Thrower = __instance.m_character };
-            __instance.m_lastProjectile.m_spawnItem = __instance.m_weapon;
         }
     }
 
@@ -104,6 +80,9 @@ namespace EpicLoot.MagicItemEffects
 
     public static class RecallWeapon_Projectile_SpawnOnHit_Patch
     {
+        // Thrown weapons on their way back to their thrower.
+        private static readonly Dictionary<Projectile, Player> PendingRecalls = new Dictionary<Projectile, Player>();
+
         // A recalling weapon is not dropped where it hit; LateUpdate sends it home.
         public static bool IssueItemRecall(Projectile __instance)
         {
@@ -112,35 +91,21 @@ namespace EpicLoot.MagicItemEffects
             {
                 return true;
             }
-            ThrownMagicWeapons.PendingRecalls[__instance] = new ThrownMagicWeapons.Throw { Weapon = item, Thrower = player };
+            PendingRecalls[__instance] = player;
             return false;
         }
 
         public static void Projectile_LateUpdate_Postfix(Projectile __instance)
         {
-            // Recalls whose projectile was destroyed before its LateUpdate ran are finished here too.
-            List<Projectile> due = ThrownMagicWeapons.PendingRecalls.Keys.Where(p => ReferenceEquals(p, __instance) || p == null).ToList();
-            foreach (Projectile projectile in due)
+            if (!PendingRecalls.TryGetValue(__instance, out Player player))
             {
-                ThrownMagicWeapons.Throw recall = ThrownMagicWeapons.PendingRecalls[projectile];
-                ThrownMagicWeapons.PendingRecalls.Remove(projectile);
-                ThrownMagicWeapons.Flying.Remove(projectile);
-                ItemDrop.ItemData item = recall.Weapon;
-                Player player = recall.Thrower as Player;
-                Vector3 where = projectile != null ? projectile.transform.position : player != null ? player.transform.position : Vector3.zero;
-                MagicItem magicItem = item.GetMagicItem();
-                if (magicItem == null || !magicItem.HasEffect(MagicEffectType.RecallWeapon) || player == null)
-                {
-                    // Lost its recall (or its thrower) in flight: it falls where it hit instead of vanishing.
-                    ItemDrop.DropItem(item, 1, where, Quaternion.identity);
-                    continue;
-                }
-                if (!player.GetInventory().AddItem(item))
-                {
-                    ItemDrop.DropItem(item, 1, player.transform.position, Quaternion.identity);
-                    player.Message(MessageHud.MessageType.Center, item.m_shared.m_name + " falls at your feet: no room");
-                    continue;
-                }
+                return;
+            }
+            PendingRecalls.Remove(__instance);
+            ItemDrop.ItemData item = __instance.m_spawnItem;
+            MagicItem magicItem = item.GetMagicItem();
+            if (magicItem != null && magicItem.HasEffect(MagicEffectType.RecallWeapon) && player.GetInventory().AddItem(item))
+            {
                 player.Message(MessageHud.MessageType.Center, item.m_shared.m_name + " returns to your hand");
             }
         }
