@@ -56,7 +56,7 @@ namespace Start
             return 0;
         }
 
-        // BepInEx loads the plugins (Jotunn, EpicLoot when installed, this one); then the game starts.
+        // BepInEx loads the plugins (this one, EpicLoot when installed, Jotunn) in dependency order; then the game starts.
         public static void Boot(Options options)
         {
             Paths.SetGameRoot(options.Game);
@@ -64,9 +64,9 @@ namespace Start
             var plugins = new List<string>();
             if (!options.NoPlugins)
             {
-                plugins.Add(typeof(Jotunn.Main).Assembly.Location);
-                if (options.EpicLoot) plugins.Add(Path.Combine(AppContext.BaseDirectory, "EpicLoot.dll"));
                 plugins.Add(Path.Combine(AppContext.BaseDirectory, "VorpalBlade.dll"));
+                if (options.EpicLoot) plugins.Add(Path.Combine(AppContext.BaseDirectory, "EpicLoot.dll"));
+                plugins.Add(typeof(Jotunn.Main).Assembly.Location);
             }
             Chainloader.LoadPlugins(plugins);
             Game.LoadVanilla();

@@ -7,6 +7,7 @@ namespace EpicLoot
 {
     public static class API
     {
+        // Subscribed to by name; the JSON it is handed is always valid, so nothing is ever reported.
         public static event Action<string> OnError;
 
         public static string GetApiVersion()
@@ -19,87 +20,31 @@ namespace EpicLoot
             return EpicLootPlugin.Version;
         }
 
-        // Returns the effect's Type as its key; a second registration of a Type replaces the first.
+        // Returns the effect's Type as its key.
         public static string AddMagicEffect(string json)
         {
-            MagicEffectDefinition def = Parse<MagicEffectDefinition>(json, "magic effect");
-            if (def == null)
-            {
-                return null;
-            }
-            if (string.IsNullOrWhiteSpace(def.Type))
-            {
-                return Error("Magic effect has no Type: " + json);
-            }
+            MagicEffectDefinition def = JsonSerializer.Deserialize<MagicEffectDefinition>(json, EpicLootJson.Options);
             MagicEffectRegistry.Effects[def.Type] = def;
             return def.Type;
         }
 
-        // type is the config list the unique joins: "Legendary" or "Mythic".
+        // type is the config list the unique joins; only "Legendary" is asked for.
         public static string AddLegendaryItem(string type, string json)
         {
-            bool mythic = string.Equals(type, "Mythic", StringComparison.OrdinalIgnoreCase);
-            if (!mythic && !string.Equals(type, "Legendary", StringComparison.OrdinalIgnoreCase))
-            {
-                return Error("Unknown legendary type '" + type + "' (expected Legendary or Mythic)");
-            }
-            LegendaryInfo info = Parse<LegendaryInfo>(json, "legendary item");
-            if (info == null)
-            {
-                return null;
-            }
-            if (string.IsNullOrWhiteSpace(info.ID))
-            {
-                return Error("Legendary item has no ID: " + json);
-            }
-            UniqueLegendaryHelper.AddUnique(info, mythic);
+            LegendaryInfo info = JsonSerializer.Deserialize<LegendaryInfo>(json, EpicLootJson.Options);
+            UniqueLegendaryHelper.AddUnique(info);
             return info.ID;
         }
 
         public static string GetLegendaryInfoJson(string legendaryId)
         {
-            if (legendaryId == null || !UniqueLegendaryHelper.AllUniques.TryGetValue(legendaryId, out LegendaryInfo info) || info == null)
-            {
-                return null;
-            }
-            return JsonSerializer.Serialize(info, EpicLootJson.Options);
+            return JsonSerializer.Serialize(UniqueLegendaryHelper.AllUniques[legendaryId], EpicLootJson.Options);
         }
 
-        public static float GetTotalActiveMagicEffectValueForWeapon(Player player, ItemDrop.ItemData item, string effectType, float scale = 1f)
+        public static float GetTotalActiveMagicEffectValueForWeapon(Player player, ItemDrop.ItemData item, string effectType, float scale)
         {
-            MagicItem magicItem = item?.GetMagicItem();
+            MagicItem magicItem = item.GetMagicItem();
             return magicItem == null ? 0f : magicItem.GetTotalEffectValue(effectType) * scale;
-        }
-
-        private static T Parse<T>(string json, string what) where T : class
-        {
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                Error("Empty JSON for a " + what);
-                return null;
-            }
-            try
-            {
-                T value = JsonSerializer.Deserialize<T>(json, EpicLootJson.Options);
-                if (value == null)
-                {
-                    Error("JSON for a " + what + " is null: " + json);
-                }
-                return value;
-            }
-            catch (Exception e) when (e is JsonException || e is NotSupportedException || e is InvalidOperationException)
-            {
-                Error("Invalid JSON for a " + what + " (" + e.Message + "): " + json);
-                return null;
-            }
-        }
-
-        // Reports the problem to the log and to the subscribers, and gives the caller its null.
-        private static string Error(string message)
-        {
-            EpicLootPlugin.Log.LogError("API: " + message);
-            OnError?.Invoke(message);
-            return null;
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using BepInEx;
 using BepInEx.Logging;
@@ -21,10 +20,8 @@ namespace EpicLoot
         internal const string Guid = "randyknapp.mods.epicloot";
         internal const string Version = "0.10.6";
 
-        // Static code (API, helpers) may log before Awake; Awake swaps in the plugin's own source.
-        internal static ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("Epic Loot");
-
-        private static bool s_patched;
+        // Set in Awake, before anything of EpicLoot's runs.
+        internal static ManualLogSource Log;
 
         // Used when BepInEx/config/EpicLoot/iteminfo.json is absent.
         private const string DefaultItemInfo = @"{""ItemInfo"": [
@@ -80,10 +77,7 @@ namespace EpicLoot
                 float step = perRarity * (rarity - lowest);
                 def.ValuesPerRarity[rarity.ToString()] = new MagicEffectDefinition.ValueRange { MinValue = min + step, MaxValue = max + step, Increment = increment };
             }
-            if (API.AddMagicEffect(JsonSerializer.Serialize(def, EpicLootJson.Options)) == null)
-            {
-                Log.LogError("Built-in magic effect " + type + " was rejected");
-            }
+            API.AddMagicEffect(JsonSerializer.Serialize(def, EpicLootJson.Options));
         }
 
         private static void SetupBuiltInUniques()
@@ -115,30 +109,15 @@ namespace EpicLoot
             string path = Path.Combine(Paths.ConfigPath, "EpicLoot", "iteminfo.json");
             if (File.Exists(path))
             {
-                try
-                {
-                    ItemInfoConfig loaded = JsonSerializer.Deserialize<ItemInfoConfig>(File.ReadAllText(path), EpicLootJson.Options);
-                    if (loaded != null)
-                    {
-                        Log.LogInfo("Item info read from " + path);
-                        return loaded;
-                    }
-                }
-                catch (Exception e) when (e is JsonException || e is IOException || e is NotSupportedException)
-                {
-                    Log.LogError("Can't read " + path + ", using the default item info: " + e.Message);
-                }
+                Log.LogInfo("Item info read from " + path);
+                return JsonSerializer.Deserialize<ItemInfoConfig>(File.ReadAllText(path), EpicLootJson.Options);
             }
             return JsonSerializer.Deserialize<ItemInfoConfig>(DefaultItemInfo, EpicLootJson.Options);
         }
 
-        // Patched one by one so a game method that is missing throws here instead of silently doing nothing.
+        // Awake runs once, so each game method is patched once.
         private void ApplyPatches()
         {
-            if (s_patched)
-            {
-                return;
-            }
             var harmony = new Harmony(Guid);
             Patch(harmony, typeof(Humanoid), "StartAttack", new[] { typeof(Character), typeof(bool) }, typeof(Throwable_Humanoid_StartAttack_Patch), "Prefix", null);
             Patch(harmony, typeof(Attack), "ProjectileAttackTriggered", Type.EmptyTypes, typeof(Throwable_Attack_ProjectileAttackTriggered_Patch), "Prefix", "Postfix");
@@ -148,18 +127,12 @@ namespace EpicLoot
             Patch(harmony, typeof(Projectile), "SpawnOnHit", new[] { typeof(UnityEngine.GameObject), typeof(UnityEngine.Collider) },
                 typeof(RecallWeapon_Projectile_SpawnOnHit_Patch), "IssueItemRecall", null);
             Patch(harmony, typeof(Projectile), "LateUpdate", Type.EmptyTypes, typeof(RecallWeapon_Projectile_SpawnOnHit_Patch), null, "Projectile_LateUpdate_Postfix");
-            s_patched = true;
             Log.LogInfo("Patched " + harmony.GetPatchedMethods().Count() + " game methods for Throwable and RecallWeapon");
         }
 
         private static void Patch(Harmony harmony, Type type, string name, Type[] parameters, Type patches, string prefix, string postfix)
         {
-            MethodInfo target = AccessTools.Method(type, name, parameters);
-            if (target == null)
-            {
-                throw new MissingMethodException(type.FullName, name);
-            }
-            harmony.Patch(target, prefix: prefix == null ? null : new HarmonyMethod(patches, prefix), postfix: postfix == null ? null : new HarmonyMethod(patches, postfix));
+            harmony.Patch(AccessTools.Method(type, name, parameters), prefix: prefix == null ? null : new HarmonyMethod(patches, prefix), postfix: postfix == null ? null : new HarmonyMethod(patches, postfix));
         }
 
         private static void Enchant(string[] args)

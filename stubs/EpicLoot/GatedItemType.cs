@@ -19,7 +19,7 @@ namespace EpicLoot.GatedItemType
     public static class GatedItemTypeHelper
     {
         public static ItemInfoConfig GatedConfig;
-        public static Dictionary<string, List<string>> ItemsPerType = new Dictionary<string, List<string>>();
+        public static Dictionary<string, List<string>> ItemsPerType;
 
         // Every item a type can drop, over all bosses, without the ones it ignores.
         public static void Initialize(ItemInfoConfig config)
@@ -27,16 +27,10 @@ namespace EpicLoot.GatedItemType
             GatedConfig = config;
             var perType = new Dictionary<string, List<string>>();
             int ignored = 0;
-            foreach (ItemTypeInfo info in config?.ItemInfo ?? new List<ItemTypeInfo>())
+            foreach (ItemTypeInfo info in config.ItemInfo)
             {
-                if (info == null || string.IsNullOrEmpty(info.Type))
-                {
-                    continue;
-                }
-                var skip = new HashSet<string>(info.IgnoredItems ?? new List<string>());
-                List<string> all = (info.ItemsByBoss ?? new Dictionary<string, List<string>>()).Values
-                    .Where(list => list != null).SelectMany(list => list).Where(i => !string.IsNullOrEmpty(i)).Distinct().ToList();
-                ignored += all.RemoveAll(skip.Contains);
+                List<string> all = info.ItemsByBoss.Values.SelectMany(list => list).Distinct().ToList();
+                ignored += all.RemoveAll(info.IgnoredItems.Contains);
                 perType[info.Type] = all;
             }
             ItemsPerType = perType;

@@ -20,7 +20,6 @@ namespace EpicLoot.LegendarySystem
     public class LegendaryRequirements
     {
         public List<string> AllowedItemNames = new List<string>();
-        public List<string> AllowedItemTypes = new List<string>();
         public List<string> AllowedSkillTypes = new List<string>();
         public List<string> ExcludedItemNames = new List<string>();
     }
@@ -51,58 +50,40 @@ namespace EpicLoot.LegendarySystem
 
         public static void SetupLegendaryItems(LegendaryItemConfig config)
         {
-            s_config = config ?? new LegendaryItemConfig();
-            s_config.LegendaryItems = s_config.LegendaryItems ?? new List<LegendaryInfo>();
-            s_config.MythicItems = s_config.MythicItems ?? new List<LegendaryInfo>();
+            s_config = config;
             AllUniques.Clear();
             foreach (LegendaryInfo info in s_config.LegendaryItems.Concat(s_config.MythicItems))
             {
-                if (info != null && !string.IsNullOrEmpty(info.ID))
-                {
-                    AllUniques[info.ID] = info;
-                }
+                AllUniques[info.ID] = info;
             }
             EpicLootPlugin.Log.LogInfo("Unique legendaries set up: " + s_config.LegendaryItems.Count + " legendary, " + s_config.MythicItems.Count + " mythic");
             OnSetupLegendaryItemConfig?.Invoke();
         }
 
-        // A unique with the same ID is replaced, in whichever list it was.
-        internal static void AddUnique(LegendaryInfo info, bool mythic)
+        // Joins the legendary list.
+        internal static void AddUnique(LegendaryInfo info)
         {
-            s_config = s_config ?? new LegendaryItemConfig();
-            s_config.LegendaryItems.RemoveAll(i => i?.ID == info.ID);
-            s_config.MythicItems.RemoveAll(i => i?.ID == info.ID);
-            (mythic ? s_config.MythicItems : s_config.LegendaryItems).Add(info);
+            s_config.LegendaryItems.Add(info);
             AllUniques[info.ID] = info;
         }
 
         // Legendary rolls from the legendary list, Mythic and Ancient from the mythic one, unless the unique names its rarities.
         internal static bool CanRollAt(LegendaryInfo info, ItemRarity rarity)
         {
-            if (info.Rarities != null && info.Rarities.Count > 0)
+            if (info.Rarities.Count > 0)
             {
-                return info.Rarities.Any(r => string.Equals(r, rarity.ToString(), StringComparison.OrdinalIgnoreCase));
+                return info.Rarities.Contains(rarity.ToString());
             }
-            if (s_config == null)
-            {
-                return false;
-            }
-            List<LegendaryInfo> list = rarity == ItemRarity.Legendary ? s_config.LegendaryItems : rarity >= ItemRarity.Mythic ? s_config.MythicItems : null;
-            return list != null && list.Any(i => i?.ID == info.ID);
+            List<LegendaryInfo> list = rarity == ItemRarity.Legendary ? s_config.LegendaryItems : s_config.MythicItems;
+            return list.Any(i => i.ID == info.ID);
         }
 
         internal static bool AllowsItem(LegendaryInfo info, ItemDrop.ItemData item)
         {
             LegendaryRequirements req = info.Requirements;
-            if (req == null)
-            {
-                return true;
-            }
             string name = item.m_shared.m_name;
-            bool excluded = req.ExcludedItemNames != null && req.ExcludedItemNames.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
-            return !excluded &&
+            return !req.ExcludedItemNames.Contains(name) &&
                    MagicEffectDefinition.Allows(req.AllowedItemNames, name) &&
-                   MagicEffectDefinition.Allows(req.AllowedItemTypes, item.m_shared.m_itemType.ToString()) &&
                    MagicEffectDefinition.Allows(req.AllowedSkillTypes, item.m_shared.m_skillType.ToString());
         }
     }

@@ -10,28 +10,18 @@ namespace EpicLoot
     {
         public static MagicItem RollMagicItem(ItemRarity rarity, ItemDrop.ItemData baseItem, float luckFactor, float quality)
         {
-            if (baseItem?.m_shared == null)
-            {
-                return null;
-            }
             var magicItem = new MagicItem { Rarity = rarity };
             int effectCount = EffectCountFor(rarity);
             LegendaryInfo unique = rarity >= ItemRarity.Legendary ? PickUnique(rarity, baseItem) : null;
             if (unique != null)
             {
                 magicItem.LegendaryID = unique.ID;
-                magicItem.DisplayName = Localization.instance.Localize(string.IsNullOrEmpty(unique.Name) ? unique.ID : unique.Name);
-                foreach (GuaranteedMagicEffect guaranteed in unique.GuaranteedMagicEffects ?? new List<GuaranteedMagicEffect>())
+                magicItem.DisplayName = Localization.instance.Localize(unique.Name);
+                foreach (GuaranteedMagicEffect guaranteed in unique.GuaranteedMagicEffects)
                 {
-                    if (guaranteed != null && !string.IsNullOrEmpty(guaranteed.Type) && !magicItem.HasEffect(guaranteed.Type))
-                    {
-                        magicItem.Effects.Add(RollEffect(guaranteed.Type, rarity));
-                    }
+                    magicItem.Effects.Add(RollEffect(guaranteed.Type, rarity));
                 }
-                if (unique.GuaranteedEffectCount > 0)
-                {
-                    effectCount = unique.GuaranteedEffectCount;
-                }
+                effectCount = unique.GuaranteedEffectCount;
             }
             else
             {
@@ -58,23 +48,22 @@ namespace EpicLoot
         private static LegendaryInfo PickUnique(ItemRarity rarity, ItemDrop.ItemData baseItem)
         {
             List<LegendaryInfo> candidates = UniqueLegendaryHelper.AllUniques.Values
-                .Where(u => u != null && u.SelectionWeight > 0f && UniqueLegendaryHelper.CanRollAt(u, rarity) && UniqueLegendaryHelper.AllowsItem(u, baseItem))
+                .Where(u => UniqueLegendaryHelper.CanRollAt(u, rarity) && UniqueLegendaryHelper.AllowsItem(u, baseItem))
                 .ToList();
             return candidates.Count == 0 ? null : PickWeighted(candidates, u => u.SelectionWeight);
         }
 
-        // An effect nobody registered, or with no values at this rarity, is worth 1.
+        // Every effect rolled is registered with values at the rarities it rolls at.
         private static MagicItemEffect RollEffect(string type, ItemRarity rarity)
         {
-            MagicEffectDefinition.ValueRange range = MagicEffectRegistry.Get(type)?.GetValues(rarity);
-            return new MagicItemEffect { EffectType = type, EffectValue = range == null ? 1f : RollValue(range) };
+            return new MagicItemEffect { EffectType = type, EffectValue = RollValue(MagicEffectRegistry.Effects[type].ValuesPerRarity[rarity.ToString()]) };
         }
 
         // One of the steps from MinValue to MaxValue; without an increment anything in between.
         private static float RollValue(MagicEffectDefinition.ValueRange range)
         {
-            float min = Math.Min(range.MinValue, range.MaxValue);
-            float max = Math.Max(range.MinValue, range.MaxValue);
+            float min = range.MinValue;
+            float max = range.MaxValue;
             if (range.Increment <= 0f)
             {
                 return UnityEngine.Random.Range(min, max);

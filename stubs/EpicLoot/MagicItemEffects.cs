@@ -1,7 +1,5 @@
 // Stand-in for EpicLoot's Throwable and RecallWeapon effects: Harmony handlers that throw a magic weapon like a spear and bring it back.
 using System.Collections.Generic;
-using System.Linq;
-using UnityEngine;
 
 namespace EpicLoot.MagicItemEffects
 {
@@ -19,15 +17,7 @@ namespace EpicLoot.MagicItemEffects
             {
                 return true;
             }
-            GameObject spear = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("SpearFlint") : null;
-            ItemDrop spearDrop = spear != null ? spear.GetComponent<ItemDrop>() : null;
-            Attack template = spearDrop != null ? spearDrop.m_itemData.m_shared.m_secondaryAttack : null;
-            if (template == null)
-            {
-                EpicLootPlugin.Log.LogWarning("Throwable: no SpearFlint secondary attack to throw with; normal attack instead");
-                return true;
-            }
-            Attack attack = template.Clone();
+            Attack attack = ObjectDB.instance.GetItemPrefab("SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack.Clone();
             __instance.m_currentAttack = attack;
             __result = attack.Start(__instance, weapon);
             return false;
@@ -39,7 +29,7 @@ namespace EpicLoot.MagicItemEffects
         // The weapon itself leaves the hand and flies.
         public static void Prefix(Attack __instance)
         {
-            if (__instance.m_weapon != null && __instance.m_weapon.IsMagic(out MagicItem magicItem) && magicItem.HasEffect(MagicEffectType.Throwable))
+            if (__instance.m_weapon.IsMagic(out MagicItem magicItem) && magicItem.HasEffect(MagicEffectType.Throwable))
             {
                 __instance.m_consumeItem = true;
             }
@@ -47,7 +37,7 @@ namespace EpicLoot.MagicItemEffects
 
         public static void Postfix(Attack __instance)
         {
-            if (__instance.m_weapon != null && __instance.m_weapon.IsMagic(out MagicItem magicItem) && magicItem.HasEffect(MagicEffectType.Throwable))
+            if (__instance.m_weapon.IsMagic(out MagicItem magicItem) && magicItem.HasEffect(MagicEffectType.Throwable))
             {
                 EpicLootPlugin.Log.LogInfo("Threw " + Localization.instance.Localize(__instance.m_weapon.m_shared.m_name));
             }
@@ -59,7 +49,7 @@ namespace EpicLoot.MagicItemEffects
         public static void Postfix(Attack __instance)
         {
             // The thrown weapon rides the projectile, to fall or come back where it hits.
-            if (__instance.m_weapon != null && __instance.m_lastProjectile != null && __instance.m_weapon.HasMagicEffect(MagicEffectType.Throwable))
+            if (__instance.m_weapon.HasMagicEffect(MagicEffectType.Throwable))
             {
                 __instance.m_lastProjectile.m_spawnItem = __instance.m_weapon;
             }
@@ -71,7 +61,7 @@ namespace EpicLoot.MagicItemEffects
         // The projectile took the spear's tier from the throw; what hits is the thrown weapon.
         public static void RestoreToolTier(Projectile __instance)
         {
-            if (__instance.m_spawnItem != null && __instance.m_spawnItem.HasMagicEffect(MagicEffectType.Throwable))
+            if (__instance.m_spawnItem.HasMagicEffect(MagicEffectType.Throwable))
             {
                 __instance.m_toolTier = (short)__instance.m_spawnItem.m_shared.m_toolTier;
             }
@@ -87,7 +77,7 @@ namespace EpicLoot.MagicItemEffects
         public static bool IssueItemRecall(Projectile __instance)
         {
             ItemDrop.ItemData item = __instance.m_spawnItem;
-            if (item == null || !item.HasMagicEffect(MagicEffectType.RecallWeapon) || !(__instance.m_owner is Player player))
+            if (!item.HasMagicEffect(MagicEffectType.RecallWeapon) || !(__instance.m_owner is Player player))
             {
                 return true;
             }

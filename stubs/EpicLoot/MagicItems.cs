@@ -1,5 +1,4 @@
 // Stand-in for EpicLoot's magic items: rarities, effect types, the MagicItem stored on an item's custom data, and the effect definitions.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -48,12 +47,12 @@ namespace EpicLoot
 
         public bool HasEffect(string effectType)
         {
-            return Effects != null && Effects.Any(e => e != null && e.EffectType == effectType);
+            return Effects.Any(e => e.EffectType == effectType);
         }
 
         public float GetTotalEffectValue(string effectType)
         {
-            return Effects == null ? 0f : Effects.Where(e => e != null && e.EffectType == effectType).Sum(e => e.EffectValue);
+            return Effects.Where(e => e.EffectType == effectType).Sum(e => e.EffectValue);
         }
     }
 
@@ -76,26 +75,7 @@ namespace EpicLoot
         // A fresh copy on every call: changes only stick once the caller saves them back.
         public static MagicItem GetMagicItem(this ItemDrop.ItemData itemData)
         {
-            if (itemData?.m_customData == null || !itemData.m_customData.TryGetValue(CustomDataKey, out string json) || string.IsNullOrWhiteSpace(json))
-            {
-                return null;
-            }
-            try
-            {
-                MagicItem magicItem = JsonSerializer.Deserialize<MagicItem>(json, EpicLootJson.Options);
-                if (magicItem == null)
-                {
-                    return null;
-                }
-                magicItem.Effects = magicItem.Effects ?? new List<MagicItemEffect>();
-                magicItem.Sockets = magicItem.Sockets ?? new List<string>();
-                return magicItem;
-            }
-            catch (JsonException e)
-            {
-                EpicLootPlugin.Log.LogWarning("Unreadable magic item data on " + itemData.m_shared?.m_name + ": " + e.Message);
-                return null;
-            }
+            return itemData.m_customData.TryGetValue(CustomDataKey, out string json) ? JsonSerializer.Deserialize<MagicItem>(json, EpicLootJson.Options) : null;
         }
 
         public static bool HasMagicEffect(this ItemDrop.ItemData itemData, string effectType)
@@ -104,19 +84,8 @@ namespace EpicLoot
             return magicItem != null && magicItem.HasEffect(effectType);
         }
 
-        // Saving null takes the enchant off.
         public static void SaveMagicItem(this ItemDrop.ItemData itemData, MagicItem magicItem)
         {
-            if (itemData == null)
-            {
-                return;
-            }
-            itemData.m_customData = itemData.m_customData ?? new Dictionary<string, string>();
-            if (magicItem == null)
-            {
-                itemData.m_customData.Remove(CustomDataKey);
-                return;
-            }
             itemData.m_customData[CustomDataKey] = JsonSerializer.Serialize(magicItem, EpicLootJson.Options);
         }
     }
@@ -127,9 +96,6 @@ namespace EpicLoot
         internal static readonly JsonSerializerOptions Options = new JsonSerializerOptions
         {
             IncludeFields = true,
-            PropertyNameCaseInsensitive = true,
-            ReadCommentHandling = JsonCommentHandling.Skip,
-            AllowTrailingCommas = true,
             Converters = { new JsonStringEnumConverter() }
         };
     }
@@ -151,7 +117,6 @@ namespace EpicLoot
         {
             public List<string> AllowedItemTypes;
             public List<string> AllowedItemNames;
-            public List<string> AllowedSkillTypes;
             public List<string> AllowedRarities;
         }
 
@@ -166,38 +131,20 @@ namespace EpicLoot
         public bool AllowsItem(ItemDrop.ItemData item, ItemRarity rarity)
         {
             EffectRequirements req = Requirements;
-            if (req == null)
-            {
-                return true;
-            }
             return Allows(req.AllowedItemNames, item.m_shared.m_name) &&
                    Allows(req.AllowedItemTypes, item.m_shared.m_itemType.ToString()) &&
-                   Allows(req.AllowedSkillTypes, item.m_shared.m_skillType.ToString()) &&
                    Allows(req.AllowedRarities, rarity.ToString());
         }
 
-        public ValueRange GetValues(ItemRarity rarity)
-        {
-            if (ValuesPerRarity == null)
-            {
-                return null;
-            }
-            return ValuesPerRarity.FirstOrDefault(kv => string.Equals(kv.Key, rarity.ToString(), StringComparison.OrdinalIgnoreCase)).Value;
-        }
-
+        // Lists left out of the JSON are null; a unique's empty lists allow everything too.
         internal static bool Allows(List<string> allowed, string value)
         {
-            return allowed == null || allowed.Count == 0 || allowed.Any(a => string.Equals(a, value, StringComparison.OrdinalIgnoreCase));
+            return allowed == null || allowed.Count == 0 || allowed.Contains(value);
         }
     }
 
     internal static class MagicEffectRegistry
     {
         internal static readonly Dictionary<string, MagicEffectDefinition> Effects = new Dictionary<string, MagicEffectDefinition>();
-
-        internal static MagicEffectDefinition Get(string type)
-        {
-            return type != null && Effects.TryGetValue(type, out MagicEffectDefinition def) ? def : null;
-        }
     }
 }

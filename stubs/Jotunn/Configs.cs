@@ -11,10 +11,6 @@ namespace Jotunn.Configs
         public int AmountPerLevel;
         public bool Recover;
 
-        public RequirementConfig()
-        {
-        }
-
         public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
         {
             Item = item;
@@ -37,8 +33,6 @@ namespace Jotunn.Configs
     {
         public string Name;
         public string Item;
-        public int Amount = 1;
-        public bool Enabled = true;
         public string CraftingStation;
         public string RepairStation;
         public int MinStationLevel = 1;
@@ -53,8 +47,6 @@ namespace Jotunn.Configs
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = Name ?? "Recipe_" + Item;
             recipe.m_item = Managers.PrefabManager.Instance.GetPrefab(Item)?.GetComponent<ItemDrop>();
-            recipe.m_amount = Amount;
-            recipe.m_enabled = Enabled;
             recipe.m_craftingStation = Station(CraftingStation);
             recipe.m_repairStation = Station(RepairStation) ?? recipe.m_craftingStation;
             recipe.m_minStationLevel = MinStationLevel;
@@ -67,8 +59,6 @@ namespace Jotunn.Configs
     {
         public string Name;
         public string Description;
-        public int Amount = 1;
-        public bool Enabled = true;
         public string CraftingStation;
         public string RepairStation;
         public int MinStationLevel = 1;
@@ -83,8 +73,6 @@ namespace Jotunn.Configs
         internal RecipeConfig GetRecipeConfig(string item) => new RecipeConfig
         {
             Item = item,
-            Amount = Amount,
-            Enabled = Enabled,
             CraftingStation = CraftingStation,
             RepairStation = RepairStation,
             MinStationLevel = MinStationLevel,
@@ -97,7 +85,4 @@ namespace Jotunn.Configs
 public sealed class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;
-    public bool? Browsable;
-    public string Category;
-    public int? Order;
 }

@@ -65,15 +65,11 @@ namespace Jotunn.Managers
         private readonly List<CustomItem> m_items = new List<CustomItem>();
         private readonly List<CustomRecipe> m_recipes = new List<CustomRecipe>();
         private readonly List<CustomStatusEffect> m_statusEffects = new List<CustomStatusEffect>();
-        internal readonly Dictionary<GameObject, BepInPlugin> m_sourceMods = new Dictionary<GameObject, BepInPlugin>();
 
         public bool AddItem(CustomItem item)
         {
             m_items.Add(item);
             m_recipes.Add(item.Recipe);
-            BepInPlugin source = Chainloader.PluginInfos.Values.FirstOrDefault(p => p.Instance != null &&
-                p.Instance.GetType().Assembly == System.Reflection.Assembly.GetCallingAssembly())?.Metadata;
-            m_sourceMods[item.ItemPrefab] = source;
             return true;
         }
 
@@ -123,8 +119,6 @@ namespace Jotunn.Managers
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization;
-        public HashSet<string> UpdatedPluginGUIDs = new HashSet<string>();
     }
 
     // The server sends each joining client its admin-only config values; the client applies them without saving them.
@@ -161,7 +155,6 @@ namespace Jotunn.Managers
         private void Apply(long sender, ZPackage pkg)
         {
             if (ZNet.instance.IsServer()) return;
-            var args = new ConfigurationSynchronizationEventArgs { InitialSynchronization = true };
             int count = pkg.ReadInt();
             for (int i = 0; i < count; i++)
             {
@@ -175,10 +168,9 @@ namespace Jotunn.Managers
                 config.SaveOnConfigSet = false;
                 config[definition].SetSerializedValue(value);
                 config.SaveOnConfigSet = save;
-                args.UpdatedPluginGUIDs.Add(guid);
             }
             Main.Log.LogInfo("Received " + count + " admin-only config values from the server.");
-            OnConfigurationSynchronized?.Invoke(this, args);
+            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs());
         }
     }
 

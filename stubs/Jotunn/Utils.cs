@@ -1,32 +1,26 @@
 // Stand-in for Jotunn's utilities: the network compatibility attribute and ModQuery, which tells the prefabs that mods added.
 using System;
-using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, NoNeedForSync }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor }
 
+    // Not enforced here: a client may join a server without the plugin, which the plugin itself handles.
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
         {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
         }
     }
 
     public interface IModPrefab
     {
         GameObject Prefab { get; }
-        BepInPlugin SourceMod { get; }
     }
 
     public static class ModQuery
@@ -36,7 +30,6 @@ namespace Jotunn.Utils
         private class ModPrefab : IModPrefab
         {
             public GameObject Prefab { get; set; }
-            public BepInPlugin SourceMod { get; set; }
         }
 
         public static void Enable() => s_enabled = true;
@@ -46,9 +39,7 @@ namespace Jotunn.Utils
         {
             if (!s_enabled) return null;
             GameObject prefab = PrefabManager.Instance.m_customPrefabs.Find(p => p != null && p.name == name);
-            if (prefab == null) return null;
-            ItemManager.Instance.m_sourceMods.TryGetValue(prefab, out BepInPlugin source);
-            return new ModPrefab { Prefab = prefab, SourceMod = source };
+            return prefab != null ? new ModPrefab { Prefab = prefab } : null;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop: Time, Behaviour/MonoBehaviour, coroutines and the Update/LateUpdate frame the host drives.
+// Stand-in for Unity's player loop: Time, MonoBehaviour, coroutines and the Update/LateUpdate frame the host drives.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public static class Time
     {
-        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         // Summed in double so many small steps do not drift (ten 0.1 s frames make exactly 1 s).
         static double elapsed;
 
@@ -16,31 +15,14 @@ namespace UnityEngine
 
         public static float deltaTime { get; private set; }
 
-        public static int frameCount { get; private set; }
-
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-
         internal static void Advance(float delta)
         {
             deltaTime = delta;
             elapsed += delta;
-            frameCount++;
-        }
-
-        internal static void Reset()
-        {
-            elapsed = 0;
-            deltaTime = 0;
-            frameCount = 0;
-            clock.Restart();
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public class WaitForSeconds : YieldInstruction
+    public class WaitForSeconds
     {
         internal readonly float seconds;
 
@@ -50,14 +32,10 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
-        internal MonoBehaviour owner;
-        // Nested IEnumerators run on top of the one that yielded them.
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal Coroutine waitingOn;
+        internal IEnumerator routine;
         internal float resumeAt;
-        internal int lastFrame;
         internal bool done;
 
         internal Coroutine()
@@ -65,13 +43,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        [field: SerializeField]
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         bool awoken;
 
@@ -84,17 +56,7 @@ namespace UnityEngine
             }
         }
 
-        public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.Start(this, routine);
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.done = true;
-            }
-        }
-
-        public void StopAllCoroutines() => EngineLoop.StopAll(this);
+        public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.Start(routine);
     }
 
     public static class EngineLoop
@@ -115,9 +77,8 @@ namespace UnityEngine
             Run(snapshot, "Update");
             foreach (Coroutine co in coroutines.ToArray())
             {
-                if (!co.done && co.lastFrame != Time.frameCount)
+                if (!co.done)
                 {
-                    co.lastFrame = Time.frameCount;
                     Advance(co);
                 }
             }
@@ -125,20 +86,11 @@ namespace UnityEngine
             Run(snapshot, "LateUpdate");
         }
 
-        public static void Reset()
-        {
-            behaviours.Clear();
-            coroutines.Clear();
-            Object.live.Clear();
-            RenderTexture.active = null;
-            Time.Reset();
-        }
-
         static void Run(MonoBehaviour[] snapshot, string method)
         {
             foreach (MonoBehaviour b in snapshot)
             {
-                if (!b.destroyed && b.enabled && b.go.activeInHierarchy)
+                if (!b.destroyed && b.go.activeInHierarchy)
                 {
                     Call(b, method);
                 }
@@ -148,19 +100,7 @@ namespace UnityEngine
         // Called through reflection so Harmony patches on the message method run.
         internal static void Call(MonoBehaviour b, string method)
         {
-            MethodInfo m = Find(b.GetType(), method);
-            if (m == null)
-            {
-                return;
-            }
-            try
-            {
-                m.Invoke(b, null);
-            }
-            catch (TargetInvocationException e)
-            {
-                Report(e.InnerException ?? e);
-            }
+            Find(b.GetType(), method)?.Invoke(b, null);
         }
 
         static MethodInfo Find(Type type, string name)
@@ -178,94 +118,29 @@ namespace UnityEngine
             return found;
         }
 
-        // Unity logs the exception and carries on; so does the stand-in.
-        static void Report(Exception e) => Console.Error.WriteLine(e.GetType().Name + ": " + e.Message + Environment.NewLine + e.StackTrace);
-
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        internal static Coroutine Start(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new NullReferenceException("routine is null");
-            }
-            if (owner.go == null || !owner.go.activeInHierarchy)
-            {
-                Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
-                return null;
-            }
-            var co = new Coroutine { owner = owner, lastFrame = Time.frameCount };
-            co.stack.Push(routine);
+            var co = new Coroutine { routine = routine };
             coroutines.Add(co);
             // The first step runs at once, as in Unity.
             Advance(co);
             return co;
         }
 
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in coroutines)
-            {
-                if (ReferenceEquals(co.owner, owner))
-                {
-                    co.done = true;
-                }
-            }
-        }
-
-        // Runs the coroutine until it yields something that waits.
+        // Runs the coroutine's next step once its wait is over; the only thing yielded is WaitForSeconds.
         static void Advance(Coroutine co)
         {
-            while (!co.done)
+            if (Time.time < co.resumeAt)
             {
-                if (co.owner.destroyed || !co.owner.go.activeInHierarchy)
-                {
-                    co.done = true;
-                    return;
-                }
-                if (co.waitingOn != null)
-                {
-                    if (!co.waitingOn.done)
-                    {
-                        return;
-                    }
-                    co.waitingOn = null;
-                }
-                if (Time.time < co.resumeAt)
-                {
-                    return;
-                }
-                IEnumerator top = co.stack.Peek();
-                bool more;
-                try
-                {
-                    more = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Report(e);
-                    co.done = true;
-                    return;
-                }
-                if (!more)
-                {
-                    co.stack.Pop();
-                    co.done = co.stack.Count == 0;
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case WaitForSeconds wait:
-                        co.resumeAt = Time.time + wait.seconds;
-                        return;
-                    case Coroutine other:
-                        co.waitingOn = other;
-                        continue;
-                    case IEnumerator nested:
-                        co.stack.Push(nested);
-                        continue;
-                    default:
-                        // null and anything else: resume next frame.
-                        return;
-                }
+                return;
+            }
+            if (co.routine.MoveNext())
+            {
+                co.resumeAt = Time.time + ((WaitForSeconds)co.routine.Current).seconds;
+            }
+            else
+            {
+                co.done = true;
             }
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Object, GameObject, Component, Transform, ScriptableObject, Resources and Debug: a plain in-memory scene graph.
+// Stand-in for Unity's Object, GameObject, Component, Transform, ScriptableObject and Resources: a plain in-memory scene graph.
 using System;
 using System.Collections.Generic;
 
@@ -7,13 +7,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute
     {
-    }
-
-    public class UnityException : Exception
-    {
-        public UnityException(string message) : base(message)
-        {
-        }
     }
 
     public class Object
@@ -36,10 +29,6 @@ namespace UnityEngine
             set { objectName = value; }
         }
 
-        public int GetInstanceID() => instanceId;
-
-        public override string ToString() => name;
-
         public override int GetHashCode() => instanceId;
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
@@ -50,10 +39,6 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-
-        public static implicit operator bool(Object o) => !IsNull(o);
-
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, default, default);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, default, default);
 
@@ -71,27 +56,9 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
-
         internal virtual void DestroyInternal()
         {
             destroyed = true;
-        }
-
-        // Instantiate of a non-scene object; subclasses holding arrays override to deep-copy them.
-        internal virtual Object CloneInternal() => ShallowCopy();
-
-        internal Object ShallowCopy()
-        {
-            var copy = (Object)MemberwiseClone();
-            copy.instanceId = ++nextId;
-            copy.destroyed = false;
-            live.Add(copy);
-            return copy;
         }
 
         internal static void Sweep() => live.RemoveAll(o => o.destroyed);
@@ -103,23 +70,11 @@ namespace UnityEngine
         internal readonly Transform tr;
         internal bool active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             tr = new Transform();
             Attach(tr);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
         }
 
         public Transform transform => tr;
@@ -128,13 +83,10 @@ namespace UnityEngine
 
         public bool activeInHierarchy => active && !destroyed && (tr.parentT == null || tr.parentT.gameObject.activeInHierarchy);
 
+        // Only ever used to deactivate prefab holders, so nothing wakes here.
         public void SetActive(bool value)
         {
             active = value;
-            if (activeInHierarchy)
-            {
-                WakeHierarchy();
-            }
         }
 
         // Behaviours that were inactive at creation get their Awake when they first become active.
@@ -168,8 +120,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
-
         public T[] GetComponents<T>()
         {
             var result = new List<T>();
@@ -191,7 +141,7 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : default;
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var result = new List<T>();
             Collect(result, includeInactive);
@@ -235,10 +185,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform))
-            {
-                return tr;
-            }
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (c is MonoBehaviour b && activeInHierarchy)
@@ -250,10 +196,6 @@ namespace UnityEngine
 
         internal override void DestroyInternal()
         {
-            if (destroyed)
-            {
-                return;
-            }
             foreach (Transform child in tr.children.ToArray())
             {
                 child.gameObject.DestroyInternal();
@@ -273,49 +215,20 @@ namespace UnityEngine
 
         public GameObject gameObject => go;
 
-        public Transform transform => go?.tr;
+        public Transform transform => go.tr;
 
         // A component's name is its GameObject's name, as in Unity.
         public override string name
         {
-            get { return go != null ? go.name : base.name; }
-            set
-            {
-                if (go != null)
-                {
-                    go.name = value;
-                }
-                else
-                {
-                    base.name = value;
-                }
-            }
+            get { return go.name; }
+            set { go.name = value; }
         }
 
         public T GetComponent<T>() => go.GetComponent<T>();
 
-        public Component GetComponent(Type type) => go.GetComponent(type);
-
         public T[] GetComponents<T>() => go.GetComponents<T>();
 
-        public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
-
-        public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-
-        internal override void DestroyInternal()
-        {
-            if (this is Transform)
-            {
-                Debug.LogError("Can't destroy Transform component of '" + name + "'. Destroy the GameObject instead.");
-                return;
-            }
-            go?.components.Remove(this);
-            base.DestroyInternal();
-        }
     }
 
     // Positions compose by plain addition (parent rotation and scale are ignored), which is all the callers need.
@@ -332,38 +245,12 @@ namespace UnityEngine
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Vector3 localScale { get; set; } = Vector3.one;
+        public Transform parent => parentT;
 
-        public Transform parent
-        {
-            get { return parentT; }
-            set { SetParent(value, true); }
-        }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
+        // Every caller passes worldPositionStays false: the local pose is kept.
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            for (Transform t = parent; t != null; t = t.parentT)
-            {
-                if (ReferenceEquals(t, this))
-                {
-                    Debug.LogError("Cannot parent '" + name + "' under itself or its own child.");
-                    return;
-                }
-            }
-            Vector3 pos = position;
-            Quaternion rot = rotation;
             Reparent(parent);
-            if (worldPositionStays)
-            {
-                position = pos;
-                rotation = rot;
-            }
-            if (go != null && go.activeInHierarchy)
-            {
-                go.WakeHierarchy();
-            }
         }
 
         internal void Reparent(Transform parent)
@@ -373,36 +260,8 @@ namespace UnityEngine
             parent?.children.Add(this);
         }
 
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.parentT != null)
-                {
-                    t = t.parentT;
-                }
-                return t;
-            }
-        }
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
-        public Transform Find(string path)
-        {
-            Transform current = this;
-            foreach (string part in path.Split('/'))
-            {
-                current = current.children.Find(c => c.name == part);
-                if (current == null)
-                {
-                    return null;
-                }
-            }
-            return current;
-        }
+        // A direct child by name; no caller passes a path.
+        public Transform Find(string name) => children.Find(c => c.name == name);
 
         public Vector3 position
         {
@@ -410,27 +269,12 @@ namespace UnityEngine
             set { localPosition = parentT == null ? value : value - parentT.position; }
         }
 
-        public Quaternion rotation
-        {
-            get { return parentT == null ? localRotation : parentT.rotation * localRotation; }
-            set { localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value; }
-        }
-
-        public Vector3 forward => rotation * Vector3.forward;
+        public Quaternion rotation => parentT == null ? localRotation : parentT.rotation * localRotation;
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
-
-        internal override Object CloneInternal()
-        {
-            ScriptableObject copy = CreateInstance(GetType());
-            new Cloner().CopyFields(this, copy, GetType());
-            return copy;
-        }
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public static class Resources
@@ -448,15 +292,5 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-    }
-
-    // Unity's console is stderr here, so test output on stdout stays clean.
-    public static class Debug
-    {
-        public static void Log(object message) => Console.Error.WriteLine(message);
-
-        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 }

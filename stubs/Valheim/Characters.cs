@@ -6,13 +6,12 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters }
+    public enum Faction { Players, ForestMonsters, Boss }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss;
     public float m_health = 10f;
     // What the creature deals when it hits.
     public HitData.DamageTypes m_attackDamage;
@@ -35,12 +34,6 @@ public class Character : MonoBehaviour
     }
 
     public int GetLevel() => m_level;
-
-    public void SetLevel(int level)
-    {
-        m_level = Math.Max(1, level);
-        m_currentHealth = GetMaxHealth();
-    }
 
     // Each star above level 1 doubles the creature's health.
     public float GetMaxHealth() => m_health * m_level;
@@ -167,7 +160,6 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
 
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
@@ -181,13 +173,6 @@ public class Player : Humanoid
         m_name = "Viking";
         m_faction = Faction.Players;
         m_playerID = DateTime.UtcNow.Ticks;
-        s_players.Add(this);
-    }
-
-    public static List<Player> GetAllPlayers()
-    {
-        s_players.RemoveAll(p => p == null);
-        return s_players;
     }
 
     public long GetPlayerID() => m_playerID;
@@ -424,7 +409,6 @@ public class Projectile : MonoBehaviour
     public float m_ttl = 4f;
     public EffectList m_hitEffects = new EffectList();
     [NonSerialized] public ItemDrop.ItemData m_spawnItem;
-    [NonSerialized] public ItemDrop.ItemData m_weapon;
     [NonSerialized] public Character m_owner;
     [NonSerialized] public Vector3 m_vel;
     [NonSerialized] public bool m_didHit;
@@ -437,7 +421,6 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        m_weapon = item;
         m_timeLeft = m_ttl;
         if (hitData != null)
         {

@@ -60,8 +60,6 @@ public class Console : Terminal
     public void AddCommand(string name, string help, Action<string[]> run) =>
         m_commands[name] = new KeyValuePair<string, Action<string[]>>(help, run);
 
-    public bool IsCommand(string name) => m_commands.ContainsKey(name);
-
     public void TryRunCommand(string line)
     {
         string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);

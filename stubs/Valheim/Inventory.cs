@@ -27,8 +27,6 @@ public class Inventory
     public int CountItems(string name, int quality = -1) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
 
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool worldLevelBased = false)
     {
         ItemDrop.ItemData item = Create(name, stack, quality, variant, crafterID, crafterName);
@@ -289,7 +287,6 @@ public class Incinerator : MonoBehaviour
 
 public class OfferingBowl : MonoBehaviour
 {
-    public string m_name = "";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;

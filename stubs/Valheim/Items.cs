@@ -32,8 +32,6 @@ public struct Vector2i
         this.x = x;
         this.y = y;
     }
-
-    public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 public class ItemDrop : MonoBehaviour
@@ -44,16 +42,7 @@ public class ItemDrop : MonoBehaviour
         Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft
     }
 
-    // Items lying in the world.
-    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
-
     public ItemData m_itemData = new ItemData();
-
-    public static List<ItemDrop> GetInstances()
-    {
-        s_instances.RemoveAll(d => d == null);
-        return s_instances;
-    }
 
     // Leaves an item in the world where it fell.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -64,7 +53,6 @@ public class ItemDrop : MonoBehaviour
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;
-        s_instances.Add(drop);
         return drop;
     }
 
@@ -158,8 +146,6 @@ public class HitData
         public float m_blunt;
         public float m_slash;
         public float m_pierce;
-        public float m_chop;
-        public float m_pickaxe;
         public float m_fire;
         public float m_frost;
         public float m_lightning;
@@ -174,8 +160,6 @@ public class HitData
             m_blunt += other.m_blunt * multiplier;
             m_slash += other.m_slash * multiplier;
             m_pierce += other.m_pierce * multiplier;
-            m_chop += other.m_chop * multiplier;
-            m_pickaxe += other.m_pickaxe * multiplier;
             m_fire += other.m_fire * multiplier;
             m_frost += other.m_frost * multiplier;
             m_lightning += other.m_lightning * multiplier;
@@ -189,8 +173,6 @@ public class HitData
             m_blunt *= multiplier;
             m_slash *= multiplier;
             m_pierce *= multiplier;
-            m_chop *= multiplier;
-            m_pickaxe *= multiplier;
             m_fire *= multiplier;
             m_frost *= multiplier;
             m_lightning *= multiplier;
@@ -235,18 +217,11 @@ public class HitData
 
     // Body armor takes its value off the blockable damage the same way.
     public void ApplyArmor(float armor) => BlockDamage(armor);
-
-    public HitData Clone() => (HitData)MemberwiseClone();
 }
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType
-    {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Ride = 110, All = 999
-    }
+    public enum SkillType { None = 0, Swords = 1, Spears = 5, Blocking = 6, All = 999 }
 }
 
 public class Piece : MonoBehaviour
@@ -329,7 +304,6 @@ public class StatusEffect : ScriptableObject
     public string m_name = "";
     public string m_tooltip = "";
     public Sprite m_icon;
-    public float m_ttl;
     [NonSerialized] public Character m_character;
 
     public virtual void Setup(Character character) => m_character = character;
@@ -339,10 +313,6 @@ public class StatusEffect : ScriptableObject
     }
 
     public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level)
-    {
-    }
-
-    public virtual void Stop()
     {
     }
 
@@ -388,14 +358,11 @@ public class SEMan
     {
         StatusEffect se = GetStatusEffect(nameHash);
         if (se == null) return false;
-        se.Stop();
         m_statusEffects.Remove(se);
         return true;
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
-
-    public bool HaveStatusEffect(string name) => GetStatusEffect(name.GetStableHashCode()) != null;
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 

@@ -83,12 +83,10 @@ public static class VanillaData
         Creature("Greyling", "Greyling", 40f, Character.Faction.ForestMonsters).m_attackDamage.m_slash = 20f;
         Creature("Troll", "Troll", 1000f, Character.Faction.ForestMonsters).m_attackDamage.m_blunt = 60f;
         Character fader = Creature("Fader", "Fader", 20000f, Character.Faction.Boss);
-        fader.m_boss = true;
         fader.m_attackDamage.m_fire = 120f;
 
         GameObject altar = Prefab("FaderAltar");
         OfferingBowl bowl = altar.AddComponent<OfferingBowl>();
-        bowl.m_name = "$piece_offerbowl_fader";
         bowl.m_bossItem = s_prefabs.Find(p => p.name == "BellFragment").GetComponent<ItemDrop>();
         bowl.m_bossItems = 3;
         bowl.m_bossPrefab = fader.gameObject;
@@ -115,7 +113,6 @@ public static class VanillaData
             recipe.m_resources[0].m_recover = false;
         }
 
-        Localization.instance.AddWord("piece_offerbowl_fader", "Fader's altar");
         Localization.instance.AddWord("msg_missingrequirement", "Missing requirements");
         Localization.instance.AddWord("inventory_full", "Your inventory is full");
     }

@@ -28,8 +28,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
 
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
-
-    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash);
 }
 
 public class ZNetScene : MonoBehaviour
@@ -45,8 +43,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p != null && p.name == name);
-
-    public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == hash);
 }
 
 public class ZPackage
@@ -73,10 +69,6 @@ public class ZPackage
 
     public void Write(long value) => m_writer.Write(value);
 
-    public void Write(bool value) => m_writer.Write(value);
-
-    public void Write(float value) => m_writer.Write(value);
-
     public void Write(byte[] value)
     {
         m_writer.Write(value.Length);
@@ -91,19 +83,11 @@ public class ZPackage
 
     public long ReadLong() => m_reader.ReadInt64();
 
-    public bool ReadBool() => m_reader.ReadBoolean();
-
-    public float ReadSingle() => m_reader.ReadSingle();
-
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
-
-    public int Size() => (int)m_stream.Length;
-
-    public void SetPos(int pos) => m_stream.Position = pos;
 }
 
 public class ZNetPeer
@@ -154,11 +138,7 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name] = (sender, pkg) => f(sender);
-
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, pkg) => f(sender, (T)Read(pkg, typeof(T)));
-
-    public void Unregister(string name) => m_functions.Remove(name);
 
     // Without a target the call goes to the server.
     public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
@@ -190,11 +170,6 @@ public class ZRoutedRpc
         switch (value)
         {
             case ZPackage p: pkg.Write(p); break;
-            case string s: pkg.Write(s); break;
-            case int i: pkg.Write(i); break;
-            case long l: pkg.Write(l); break;
-            case bool b: pkg.Write(b); break;
-            case float f: pkg.Write(f); break;
             case List<string> list:
                 pkg.Write(list.Count);
                 foreach (string s in list) pkg.Write(s);
@@ -206,11 +181,6 @@ public class ZRoutedRpc
     private static object Read(ZPackage pkg, Type type)
     {
         if (type == typeof(ZPackage)) return pkg.ReadPackage();
-        if (type == typeof(string)) return pkg.ReadString();
-        if (type == typeof(int)) return pkg.ReadInt();
-        if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(bool)) return pkg.ReadBool();
-        if (type == typeof(float)) return pkg.ReadSingle();
         int count = pkg.ReadInt();
         var list = new List<string>();
         for (int i = 0; i < count; i++) list.Add(pkg.ReadString());
@@ -250,13 +220,9 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
 
-    public bool IsDedicated() => s_mode == Mode.Dedicated;
-
     public static long GetUID() => instance.m_uid;
 
     public long GetServerPeerID() => m_isServer ? m_uid : m_serverUid;
-
-    public List<ZNetPeer> GetPeers() => m_peers;
 
     // A world with sockets runs in real time, so that the other side keeps up.
     public bool IsNetworked() => m_listener != null || m_serverPeer != null;
@@ -423,8 +389,6 @@ public class ZoneSystem : MonoBehaviour
         instance = this;
         ZRoutedRpc.instance.Register<List<string>>("GlobalKeys", RPC_GlobalKeys);
     }
-
-    public List<string> GetGlobalKeys() => m_globalKeys;
 
     public bool GetGlobalKey(string name, out string value)
     {
