@@ -179,6 +179,21 @@ namespace VorpalBlade
             };
         }
 
+        /// <summary>
+        /// Names from both specs are merged. Craft "SwordVorpal:1, A:5" with upgrade "A:2" yields
+        /// SwordVorpal x1 with no per-level cost and no recovery, plus A x5 and 2 more per level. A
+        /// name found only in the upgrade spec needs 0 to craft. The consumed sword is never scaled
+        /// per level nor recovered.
+        /// </summary>
+        internal static Piece.Requirement[] Merge(ObjectDB db, Dictionary<string, int> craft, Dictionary<string, int> perLevel, string consumed) =>
+            craft.Keys.Concat(perLevel.Keys).Distinct()
+                .Select(n => Req(db, n,
+                    craft.TryGetValue(n, out int amount) ? amount : 0,
+                    n == consumed ? 0 : perLevel.TryGetValue(n, out int extra) ? extra : 0,
+                    n != consumed))
+                .Where(q => q != null)
+                .ToArray();
+
         internal static void RebuildRecipes()
         {
             // Cleared first, so station names changed in config are looked up again instead of
@@ -288,16 +303,7 @@ namespace VorpalBlade
 
                 Dictionary<string, int> craft = Parse(Plugin.FreyrCost.Value);
                 Dictionary<string, int> perLevel = Parse(Plugin.FreyrUpgradeCost.Value);
-                // Names from both specs are merged. Craft "SwordVorpal:1, A:5" with upgrade "A:2"
-                // yields SwordVorpal x1 with no per-level cost and no recovery, plus A x5 and 2
-                // more per level. A name found only in the upgrade spec needs 0 to craft.
-                recipe.m_resources = craft.Keys.Concat(perLevel.Keys).Distinct()
-                    .Select(n => Req(db, n,
-                        craft.TryGetValue(n, out int amount) ? amount : 0,
-                        n == "SwordVorpal" ? 0 : perLevel.TryGetValue(n, out int extra) ? extra : 0,
-                        n != "SwordVorpal"))
-                    .Where(q => q != null)
-                    .ToArray();
+                recipe.m_resources = Merge(db, craft, perLevel, "SwordVorpal");
             }
             catch (Exception e)
             {

@@ -126,15 +126,7 @@ namespace VorpalBlade
                 }
                 foreach (var kv in Costs.Parse(gem.ExtraCost.Value))
                     craft[kv.Key] = (craft.TryGetValue(kv.Key, out int have) ? have : 0) + kv.Value;
-                Dictionary<string, int> perLevel = Costs.Parse(Plugin.FreyrUpgradeCost.Value);
-                // As for Freyr's own recipe, the consumed sword is neither scaled per level nor recovered.
-                recipe.m_resources = craft.Keys.Concat(perLevel.Keys).Distinct()
-                    .Select(n => Costs.Req(db, n,
-                        craft.TryGetValue(n, out int amount) ? amount : 0,
-                        n == Plugin.FreyrPrefab ? 0 : perLevel.TryGetValue(n, out int extra) ? extra : 0,
-                        n != Plugin.FreyrPrefab))
-                    .Where(q => q != null)
-                    .ToArray();
+                recipe.m_resources = Costs.Merge(db, craft, Costs.Parse(Plugin.FreyrUpgradeCost.Value), Plugin.FreyrPrefab);
             }
         }
     }
