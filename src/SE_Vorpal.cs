@@ -37,7 +37,7 @@ namespace VorpalBlade
             return true;
         }
 
-        public override void ModifyBodyArmor(ref float armor)
+        public override void ModifyArmorMods(ref float armor)
         {
             if (FollowHeldSword()) armor += ArmorBonus;
         }

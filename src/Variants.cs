@@ -29,7 +29,7 @@ namespace VorpalBlade
 
             public string Prefab => Plugin.FreyrPrefab + Suffix;
             public int Hash => Prefab.GetStableHashCode();
-            public string VanillaPrefab => NidhoggPrefab + Suffix;
+            public string VanillaPrefab => NidhoggPrefab + "_" + Suffix;
             public string NameToken => Plugin.FreyrNameToken + "_" + Suffix.ToLowerInvariant();
             public string DescToken => NameToken + "_desc";
         }

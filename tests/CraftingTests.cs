@@ -26,8 +26,11 @@ namespace Tests
             World.Run("spawn BlackMetal 20", "spawn Guck 10", "spawn Eitr 15", "spawn Silver 10", "upgrade SwordVorpal");
             Assert.Equal(2, World.Item("SwordVorpal").m_quality);
             Assert.Equal(new[] { "SwordVorpal x1", "Eitr x15", "Silver x10" }, Stock());
-            Assert.DoesNotContain("upgrade SwordVorpal", World.Run("recipes"));
-            World.Run("station piece_magetable 1", "upgrade SwordVorpal");
+            Assert.Contains("Requires Galdr table level 1", World.Run("upgrade SwordVorpal"));
+            string listed = World.Run("station piece_magetable 1", "recipes");
+            Assert.Contains("upgrade SwordVorpal L2->L3 (Recipe_SwordVorpal_Upgrade_piece_magetable)", listed);
+            Assert.DoesNotContain("(Recipe_SwordVorpal)", listed);
+            World.Run("upgrade SwordVorpal");
             Assert.Equal(3, World.Item("SwordVorpal").m_quality);
             Assert.Equal(new[] { "SwordVorpal x1" }, Stock());
         }
@@ -51,7 +54,7 @@ namespace Tests
             }
         }
 
-        // Each quality asks its own table amount; other recipes keep the game's per-level amounts.
+        // Each quality asks its own table amount and station level; other recipes keep the game's per-level amounts and levels.
         [Fact]
         public void AmountsAndStationsFollowTheQuality()
         {
@@ -67,6 +70,8 @@ namespace Tests
             Recipe extra = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_SwordVorpal_Upgrade_piece_magetable");
             Assert.Equal(1, extra.GetRequiredStationLevel(1));
             Assert.Equal("piece_magetable", extra.GetRequiredStation(1).name);
+            Recipe freyr = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_SwordFreyrsVorpal");
+            Assert.Equal(new[] { 3, 4, 5, 6 }, Enumerable.Range(1, 4).Select(freyr.GetRequiredStationLevel));
         }
 
         [Fact]

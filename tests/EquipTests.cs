@@ -60,7 +60,7 @@ namespace Tests
             Assert.Contains("HIT $enemy_troll (lvl 1): slash 85.5, spirit 27, total 112.5", output);
             Assert.Contains("APPLIED to $enemy_troll: 112.5", output);
             Assert.Equal(1000f - 112.5f, troll.GetHealth());
-            Assert.Contains("BLOCK vs $enemy_troll: blocked=True, blockable before 60, after 6", output);
+            Assert.Contains("BLOCK vs $enemy_troll: blocked=True, blockable before 60, after 3.6", output);
             Assert.Contains("TOOK 52.8 from $enemy_troll (modifier Normal), armor 7.2", output);
         }
 

@@ -31,7 +31,7 @@ namespace Tests
         public void OldBalanceResetsStatsOnceAndNativeThrowOffThrowsNothing()
         {
             string game = Processes.NewGame("[1. Vorpal Sword]", "Slash = 100", "[2. Freyrs Vorpal Sword]", "MaxInWorld = 2",
-                "[3. Recipe]", "CraftCost = SwordSilver:1, Silver:5", "[5. Testing]", "VerboseLogging = true",
+                "[3. Recipe]", "CraftStationLevel = high", "CraftCost = SwordSilver:1, Silver:5", "[5. Testing]", "VerboseLogging = true",
                 "[6. EpicLoot]", "NativeThrow = false", "FightsOnItsOwnSplashDamage = 0.9", "[7. Balance]", "BalanceVersion = 0");
             string output = Processes.Run("--game " + game + " --epicloot",
                 "vorpal_give 1", "spawn SwordVorpal", "equip SwordVorpal", "spawn Troll 1 6", "attack secondary", "wait 1", "inventory");
@@ -41,6 +41,8 @@ namespace Tests
             Assert.Contains("FightsOnItsOwnSplashDamage = 0.45", cfg);
             Assert.Contains("MaxInWorld = 2", cfg);
             Assert.Contains("CraftCost = SwordSilver:1, Silver:5", cfg);
+            Assert.Contains("CraftStationLevel = 3", cfg);
+            Assert.Contains("\"3. Recipe.CraftStationLevel\" could not be parsed", output);
             Assert.Contains("BalanceVersion = 3", cfg);
             Assert.Contains("Balance migrated to 3: 2 stat(s) reset", output);
             Assert.Contains("Unknown command vorpal_give", output);

@@ -82,7 +82,19 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue);
 
-        public void SetSerializedValue(string value) => BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
+        // A value that can't be read as the setting's type is warned about and the setting keeps its value.
+        public void SetSerializedValue(string value)
+        {
+            try
+            {
+                BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
+            }
+            catch (Exception e)
+            {
+                Logging.Logger.Write(Logging.LogLevel.Warning, "BepInEx", "Config value of setting \"" + Definition.Section + "." + Definition.Key +
+                    "\" could not be parsed and will be ignored. Reason: " + e.Message + "; Value: " + value);
+            }
+        }
 
         public void WriteDescription(StreamWriter writer)
         {
@@ -193,20 +205,25 @@ namespace BepInEx.Configuration
             }
         }
 
-        // Sections in first-binding order.
+        // Sections in first-binding order; values read from the file that nothing has bound yet are kept.
         public void Save()
         {
+            var orphans = stored.Where(kv => !ContainsKey(kv.Key)).ToList();
             using (var writer = new StreamWriter(ConfigFilePath, false, new UTF8Encoding(false)))
             {
                 writer.WriteLine("## Settings file was created by plugin " + owner.Name + " v" + owner.Version);
                 writer.WriteLine("## Plugin GUID: " + owner.GUID + Environment.NewLine);
-                foreach (string section in entries.Select(e => e.Definition.Section).Distinct())
+                foreach (string section in entries.Select(e => e.Definition.Section).Concat(orphans.Select(o => o.Key.Section)).Distinct())
                 {
                     writer.WriteLine("[" + section + "]" + Environment.NewLine);
                     foreach (ConfigEntryBase entry in entries.Where(e => e.Definition.Section == section))
                     {
                         entry.WriteDescription(writer);
                         writer.WriteLine(entry.Definition.Key + " = " + entry.GetSerializedValue() + Environment.NewLine);
+                    }
+                    foreach (var orphan in orphans.Where(o => o.Key.Section == section))
+                    {
+                        writer.WriteLine(orphan.Key.Key + " = " + orphan.Value + Environment.NewLine);
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace EpicLoot
         // Used when BepInEx/config/EpicLoot/iteminfo.json is absent.
         private const string DefaultItemInfo = @"{""ItemInfo"": [
             {""Type"": ""Swords"", ""ItemsByBoss"": {""eikthyr"": [""SwordBronze""], ""bonemass"": [""SwordIron""], ""moder"": [""SwordSilver""], ""yagluth"": [""SwordBlackmetal""],
-                ""queen"": [""SwordMistwalker""], ""fader"": [""SwordNiedhogg"", ""SwordNiedhoggBlood"", ""SwordNiedhoggLightning"", ""SwordNiedhoggNature""]}},
+                ""queen"": [""SwordMistwalker""], ""fader"": [""SwordNiedhogg"", ""SwordNiedhogg_Blood"", ""SwordNiedhogg_Lightning"", ""SwordNiedhogg_Nature""]}},
             {""Type"": ""Spears"", ""ItemsByBoss"": {""eikthyr"": [""SpearFlint""], ""bonemass"": [""SpearBronze""], ""moder"": [""SpearElderbark""], ""yagluth"": [""SpearWolfFang""], ""queen"": [""SpearCarapace""]}}]}";
 
         private static readonly string[] Weapons = { "OneHandedWeapon", "TwoHandedWeapon", "TwoHandedWeaponLeft", "Bow" };

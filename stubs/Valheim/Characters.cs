@@ -137,12 +137,12 @@ public class Humanoid : Character
 
     protected ItemDrop.ItemData GetCurrentBlocker() => m_rightItem;
 
-    // A block takes off up to the blocker's block power at its quality.
+    // A block takes off up to the blocker's block power at its quality and the Blocking skill (with the status effects' levels).
     public bool BlockAttack(HitData hit, Character attacker)
     {
         ItemDrop.ItemData blocker = GetCurrentBlocker();
         if (blocker == null) return false;
-        hit.BlockDamage(blocker.GetBlockPower(blocker.m_quality));
+        hit.BlockDamage(blocker.GetBlockPower(Mathf.Clamp01(GetSkillLevel(Skills.SkillType.Blocking) / 100f)));
         return true;
     }
 
@@ -173,6 +173,14 @@ public class Player : Humanoid
         m_name = "Viking";
         m_faction = Faction.Players;
         m_playerID = DateTime.UtcNow.Ticks;
+        m_inventory.m_onChanged = OnInventoryChanged;
+    }
+
+    // Every item the inventory holds becomes known whenever it changes, and with it any recipe it unlocks.
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
+        UpdateKnownRecipesList();
     }
 
     public long GetPlayerID() => m_playerID;
@@ -197,7 +205,7 @@ public class Player : Humanoid
     public float GetBodyArmor()
     {
         float armor = m_inventory.GetAllItems().Where(i => i.m_equipped).Sum(i => i.GetArmor());
-        m_seman.ModifyBodyArmor(ref armor);
+        m_seman.ApplyArmorMods(ref armor);
         return armor;
     }
 
@@ -216,14 +224,7 @@ public class Player : Humanoid
 
     public bool IsRecipeKnown(string sharedName) => m_knownRecipes.Contains(sharedName);
 
-    // A picked-up item's material becomes known, and with it any recipe it unlocks.
-    public ItemDrop.ItemData Pickup(string prefab, int stack, int quality)
-    {
-        ItemDrop.ItemData item = m_inventory.AddItem(prefab, stack, quality, 0, 0L, "", true, false);
-        if (item == null) return null;
-        if (m_knownMaterial.Add(item.m_shared.m_name)) UpdateKnownRecipesList();
-        return item;
-    }
+    public ItemDrop.ItemData Pickup(string prefab, int stack, int quality) => m_inventory.AddItem(prefab, stack, quality, 0, 0L, "", true, false);
 
     public void UpdateKnownRecipesList()
     {

@@ -12,6 +12,7 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     // The character wearing this inventory, so an item taken out of it leaves the hand too.
     internal Humanoid m_owner;
+    public Action m_onChanged;
 
     public Inventory(string name, int w, int h)
     {
@@ -54,6 +55,7 @@ public class Inventory
     {
         if (!m_inventory.Remove(item)) return;
         if (m_owner != null) m_owner.OnItemRemoved(item);
+        m_onChanged?.Invoke();
     }
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
@@ -126,6 +128,7 @@ public class Inventory
         if (slot.x < 0) return false;
         item.m_gridPos = slot;
         m_inventory.Add(item);
+        m_onChanged?.Invoke();
         return true;
     }
 
@@ -171,25 +174,26 @@ public class InventoryGui : MonoBehaviour
         m_craftUpgradeItem = null;
     }
 
-    private static bool AtStation(Player player, Recipe recipe, int quality)
+    private static bool AtStation(Player player, Recipe recipe, int quality, bool checkLevel = true)
     {
         CraftingStation required = recipe.GetRequiredStation(quality);
         if (required == null) return true;
         CraftingStation here = player.GetCurrentCraftingStation();
-        return here != null && here.m_name == required.m_name && here.GetLevel() >= recipe.GetRequiredStationLevel(quality);
+        return here != null && here.m_name == required.m_name && (!checkLevel || here.GetLevel() >= recipe.GetRequiredStationLevel(quality));
     }
 
-    // The known recipes made at this station, then the inventory items that can be upgraded here.
+    // As the game's Player.GetAvailableRecipes: the known recipes whose level 1 station is this one, at any level;
+    // then a row for each inventory item of a listed recipe's item that is below its max quality.
     public void UpdateRecipeList(Player player)
     {
         m_availableRecipes.Clear();
         m_canCraft.Clear();
-        List<Recipe> known = ObjectDB.instance.m_recipes
-            .Where(r => r != null && r.m_enabled && r.m_item != null && player.IsRecipeKnown(r.m_item.m_itemData.m_shared.m_name)).ToList();
-        foreach (Recipe recipe in known.Where(r => !r.m_noCraftOnlyUpgrade && AtStation(player, r, 1)))
+        List<Recipe> listed = ObjectDB.instance.m_recipes
+            .Where(r => r != null && r.m_enabled && r.m_item != null && player.IsRecipeKnown(r.m_item.m_itemData.m_shared.m_name) && AtStation(player, r, 1, false)).ToList();
+        foreach (Recipe recipe in listed.Where(r => !r.m_noCraftOnlyUpgrade))
             AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
         foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where(i => i.m_quality < i.m_shared.m_maxQuality).ToList())
-            foreach (Recipe recipe in known.Where(r => r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name && AtStation(player, r, item.m_quality + 1)))
+            foreach (Recipe recipe in listed.Where(r => r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name))
                 AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, false, item.m_quality + 1));
     }
 

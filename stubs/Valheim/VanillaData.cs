@@ -62,9 +62,9 @@ public static class VanillaData
         Weapon("SwordBlackmetal", "Black metal sword", 110f, 0f, 39f, 4);
         Weapon("SwordMistwalker", "Mistwalker", 120f, 0f, 48f, 4).m_damages.m_frost = 30f;
         Weapon("SwordNiedhogg", "Nidhogg", 135f, 0f, 50f, 4);
-        Weapon("SwordNiedhoggBlood", "Nidhogg the Bleeding", 135f, 0f, 50f, 4).m_damages.m_fire = 25f;
-        Weapon("SwordNiedhoggLightning", "Nidhogg the Thundering", 135f, 0f, 50f, 4).m_damages.m_lightning = 25f;
-        Weapon("SwordNiedhoggNature", "Nidhogg the Primal", 135f, 0f, 50f, 4).m_damages.m_poison = 25f;
+        Weapon("SwordNiedhogg_Blood", "Nidhogg the Bleeding", 135f, 0f, 50f, 4).m_damages.m_fire = 25f;
+        Weapon("SwordNiedhogg_Lightning", "Nidhogg the Thundering", 135f, 0f, 50f, 4).m_damages.m_lightning = 25f;
+        Weapon("SwordNiedhogg_Nature", "Nidhogg the Primal", 135f, 0f, 50f, 4).m_damages.m_poison = 25f;
         Weapon("SwordCheat", "Cheat sword", 10000f, 0f, 1000f, 1);
 
         GameObject spearProjectile = Prefab("spear_projectile");
@@ -109,7 +109,7 @@ public static class VanillaData
         AddRecipe("SwordNiedhogg", "blackforge", 3, ("FlametalNew", 20, 10), ("Eitr", 10, 5), ("Upgrader6Weapon", 1, 0));
         foreach (var gem in new[] { ("Blood", "GemstoneRed"), ("Lightning", "GemstoneBlue"), ("Nature", "GemstoneGreen") })
         {
-            Recipe recipe = AddRecipe("SwordNiedhogg" + gem.Item1, "blackforge", 3, ("SwordNiedhogg", 1, 0), (gem.Item2, 1, 0), ("FlametalNew", 5, 5));
+            Recipe recipe = AddRecipe("SwordNiedhogg_" + gem.Item1, "blackforge", 3, ("SwordNiedhogg", 1, 0), (gem.Item2, 1, 0), ("FlametalNew", 5, 5));
             recipe.m_resources[0].m_recover = false;
         }
 
