@@ -137,6 +137,8 @@ namespace VorpalBlade
                 {
                     player.Message(MessageHud.MessageType.Center,
                         $"Needs a level {spec.MinQuality} {(spec.Source == "SwordVorpal" ? "Vorpal Sword" : "Freyr's Vorpal Sword")}");
+                    // No sword will be forged: OnlyOne gets its closing call, so a granted serial goes back.
+                    if (recipe.m_item.name == "SwordFreyrsVorpal") OnlyOne.FinishForge(null);
                     return;
                 }
 

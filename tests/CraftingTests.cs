@@ -110,7 +110,9 @@ namespace Tests
             World.Run("vorpal_give 2", "enchant SwordVorpal Legendary", "vorpal_give 3", "vorpal_mats freyr", "spawn Guck", "station blackforge 3");
             Assert.Equal(2, World.Player.GetInventory().GetAllItems().First(i => i.m_customData.Count > 0).m_quality);
             Assert.Contains("craft SwordFreyrsVorpal (Recipe_SwordFreyrsVorpal): SwordVorpal x1, FlametalNew x15, Eitr x10, Upgrader6Weapon x1 [missing materials]", World.Run("recipes"));
-            Assert.Contains("Needs a level 3 Vorpal Sword", World.Run("craft SwordFreyrsVorpal", "wait 1"));
+            string output = World.Run("craft SwordFreyrsVorpal", "wait 1");
+            Assert.Contains("Needs a level 3 Vorpal Sword", output);
+            Assert.Matches("Server: reservation \\w+ cancelled", output);
             Assert.Null(World.Item("SwordFreyrsVorpal"));
             Assert.Equal(2, World.Count("SwordVorpal"));
         }
