@@ -307,7 +307,7 @@ namespace VorpalBlade
                 limit += blade ? 1 : -1;                    // ...narrower than half the guard
             // On the + side the cut sits at the start of the limit slice; on the - side it sits at
             // its end. With min 0 and span 1, limit 12 on the + side cuts at 0.24, and limit 37 on
-            // the - side cuts at 0.38.
+            // the - side cuts at 0.76.
             var cut = min + span * (blade ? limit : limit + 1) / 50f;
 
             var bladeTris = new List<int>();
