@@ -209,7 +209,7 @@ namespace VorpalBlade
 
             var swords = db.m_items.Where(i => i != null)
                 .Select(i => new { name = i.name, drop = i.GetComponent<ItemDrop>() })
-                .Where(x => x.drop != null && x.drop.m_itemData.m_shared.m_skillType == Skills.SkillType.Swords)
+                .Where(x => x.drop != null && x.drop.m_itemData.IsWeapon() && x.drop.m_itemData.m_shared.m_skillType == Skills.SkillType.Swords)
                 .Where(x => Diag.IsOurPrefabName(x.name) || IsVanilla(x.name))
                 .OrderBy(x => Diag.IsOurPrefabName(x.name)) // vanilla first, ours after
                 .ThenBy(x => x.drop.m_itemData.m_shared.m_damages.m_slash)

@@ -46,6 +46,7 @@ namespace Tests
             string output = World.Run("vorpal_swords");
             Assert.Contains("[Vorpal]   SwordSilver (OneHandedWeapon) L4: total 118 (slash 93, spirit 25), block 48, parry x1.5", output);
             Assert.DoesNotContain("SwordCheat", output);
+            Assert.DoesNotContain("(Material)", output);
             Assert.True(output.IndexOf("SwordNiedhogg_Nature (") < output.IndexOf("SwordVorpal (OneHandedWeapon) L1: total 112.5"));
             Assert.Contains("swords written to LogOutput.log", output);
         }
