@@ -74,6 +74,7 @@ namespace VorpalBlade
             // With no argument, every level, the Freyr cost and the gem recipes are all handed out
             // together.
             string which = args.Length > 0 ? args[0].ToLowerInvariant() : "all";
+            if (!new[] { "all", "1", "2", "3", "freyr", "gems" }.Contains(which)) { Console.instance.Print(Help); return; }
             var inv = player.GetInventory();
 
             void Give(string label, string prefab, int amount)
@@ -126,7 +127,7 @@ namespace VorpalBlade
             // With no ObjectDB loaded, each prefab's hierarchy dump is passed null.
             foreach (string p in Diag.AllOurPrefabs())
                 Diag.DumpHierarchy(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(p) : null, p);
-            Console.instance.Print("Status written to LogOutput.log.");
+            Console.instance.Print(Diag.On ? "Status written to LogOutput.log." : "Nothing written: set VerboseLogging = true for the status report.");
         }
     }
 

@@ -24,7 +24,7 @@ namespace Tests
         [Fact]
         public void MatsGivesTheLevelsCostButNoSword()
         {
-            World.Run("vorpal_mats 1", "vorpal_mats freyr");
+            Assert.Contains("Usage: vorpal_mats", World.Run("vorpal_mats 1", "vorpal_mats freyr", "vorpal_mats gem"));
             Assert.Equal(new[] { "SwordSilver x1", "Silver x20", "Guck x10", "FreezeGland x5", "FlametalNew x15", "Eitr x10", "Upgrader6Weapon x1" },
                 World.Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack));
         }

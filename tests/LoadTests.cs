@@ -113,7 +113,9 @@ namespace Tests
             Plugin.VerboseLogging.Value = false;
             try
             {
-                Assert.DoesNotContain("[Vorpal]", World.Run("unequip SwordVorpal", "equip SwordVorpal", "vorpal_give 1"));
+                string quiet = World.Run("unequip SwordVorpal", "equip SwordVorpal", "vorpal_give 1", "vorpal_status");
+                Assert.DoesNotContain("[Vorpal]", quiet);
+                Assert.DoesNotContain("Status written", quiet);
             }
             finally
             {
