@@ -33,6 +33,10 @@ namespace Tests
             World.Run("upgrade SwordVorpal");
             Assert.Equal(3, World.Item("SwordVorpal").m_quality);
             Assert.Equal(new[] { "SwordVorpal x1" }, Stock());
+
+            // A full inventory (27 swords are 27 slots) refuses the craft and keeps its materials.
+            Assert.Contains("Your inventory is full", World.Run("vorpal_mats 1", "spawn SwordCheat 27", "station forge 3", "craft SwordVorpal"));
+            Assert.Equal((1, 20), (World.Count("SwordSilver"), World.Count("Silver")));
         }
 
         [Fact]

@@ -32,6 +32,8 @@ public class Inventory
     {
         ItemDrop.ItemData item = Create(name, stack, quality, variant, crafterID, crafterName);
         if (item == null) return null;
+        // Beyond one stack's worth the rest goes in as further stacks, as in the game.
+        if (stack > item.m_stack && AddItem(name, stack - item.m_stack, quality, variant, crafterID, crafterName, pickedUp, worldLevelBased) == null) return null;
         ItemDrop.ItemData stackedOnto = TopUpStacks(item);
         if (item.m_stack == 0) return stackedOnto;
         return Place(item, FreeSlot()) ? item : null;
@@ -97,7 +99,7 @@ public class Inventory
         item.m_shared = drop.m_itemData.m_shared;
         item.m_customData = new Dictionary<string, string>();
         item.m_dropPrefab = prefab;
-        item.m_stack = Math.Max(1, stack);
+        item.m_stack = Mathf.Clamp(stack, 1, Math.Max(1, item.m_shared.m_maxStackSize));
         item.m_quality = Mathf.Clamp(quality, 1, Math.Max(1, item.m_shared.m_maxQuality));
         item.m_variant = variant;
         item.m_durability = item.GetMaxDurability();
@@ -209,7 +211,7 @@ public class InventoryGui : MonoBehaviour
         m_craftUpgradeItem = upgradeItem;
     }
 
-    // The craft button: checks the station and materials at the quality being made, takes them, then makes the item or raises the upgraded one.
+    // The craft button: checks the station and materials at the quality being made, makes the item or raises the upgraded one, then takes them.
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
@@ -228,7 +230,6 @@ public class InventoryGui : MonoBehaviour
             player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return;
         }
-        player.ConsumeResources(m_craftRecipe.m_resources, quality);
         string made = m_craftRecipe.m_item.m_itemData.m_shared.m_name;
         if (upgrade != null)
         {
@@ -240,6 +241,7 @@ public class InventoryGui : MonoBehaviour
             player.Message(MessageHud.MessageType.Center, "$inventory_full");
             return;
         }
+        player.ConsumeResources(m_craftRecipe.m_resources, quality);
         player.Message(MessageHud.MessageType.Center, "Crafted " + made + " L" + quality);
     }
 
