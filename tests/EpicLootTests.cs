@@ -74,6 +74,11 @@ namespace Tests
             Assert.Contains("The swing hits nothing.", World.Run("equip SwordSilver", "attack secondary", "wait 1"));
             Assert.Equal(1000f - 112.5f, troll.GetHealth());
             Assert.True(World.Item("SwordSilver").m_equipped);
+
+            // A bag filled while it flies: the sword lies where it hit instead of vanishing.
+            for (int i = 0; i < 30; i++) World.Run("spawn SwordSilver");
+            World.Run("equip SwordVorpal", "attack secondary", "spawn SwordSilver", "wait 1");
+            Assert.Contains(Resources.FindObjectsOfTypeAll<ItemDrop>(), d => d.name == "SwordVorpal(Clone)");
         }
 
         private class Close : System.Collections.Generic.IEqualityComparer<float>

@@ -73,7 +73,7 @@ namespace EpicLoot.MagicItemEffects
         // Thrown weapons on their way back to their thrower.
         private static readonly Dictionary<Projectile, Player> PendingRecalls = new Dictionary<Projectile, Player>();
 
-        // A recalling weapon is not dropped where it hit; LateUpdate sends it home.
+        // A recalling weapon is not dropped where it hit; LateUpdate sends it home, or drops it there when the bag is full.
         public static bool IssueItemRecall(Projectile __instance)
         {
             ItemDrop.ItemData item = __instance.m_spawnItem;
@@ -97,6 +97,10 @@ namespace EpicLoot.MagicItemEffects
             if (magicItem != null && magicItem.HasEffect(MagicEffectType.RecallWeapon) && player.GetInventory().AddItem(item))
             {
                 player.Message(MessageHud.MessageType.Center, item.m_shared.m_name + " returns to your hand");
+            }
+            else
+            {
+                ItemDrop.DropItem(item, 1, __instance.transform.position, UnityEngine.Quaternion.identity);
             }
         }
     }
