@@ -254,7 +254,8 @@ namespace BepInEx.Configuration
             }
             if (value is UnityEngine.Color c)
             {
-                return string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => ((int)Math.Round(v * 255f, MidpointRounding.AwayFromZero)).ToString("X2")));
+                // Halves round to even, as in Unity's ColorUtility.ToHtmlStringRGBA (0.3 gives 4C).
+                return string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => ((int)Math.Round(v * 255f, MidpointRounding.ToEven)).ToString("X2")));
             }
             // .NET's default float text is already the shortest form that round-trips.
             return Convert.ToString(value, CultureInfo.InvariantCulture);
