@@ -23,7 +23,7 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    // Declared by plugins, not read: the start hands the chainloader every dependency before its dependants.
+    // Read by the chainloader, which starts each plugin after the plugins it depends on.
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
