@@ -401,7 +401,7 @@ namespace VorpalBlade
                     extraCfg.Name = Costs.ExtraRecipeName(extra);
                     extraCfg.Item = VorpalPrefab;
                     extraCfg.CraftingStation = extra;
-                    // Extra stations accept the upgrade at any level.
+                    // The recipe asks for level 1; StationLevelPatch supplies each upgrade's configured level.
                     extraCfg.MinStationLevel = 1;
                     extraCfg.Requirements = new RequirementConfig[] { new RequirementConfig(BasePrefab, 1) };
                     ItemManager.Instance.AddRecipe(new CustomRecipe(extraCfg));

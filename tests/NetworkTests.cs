@@ -26,7 +26,7 @@ namespace Tests
             using Process server = Server(port, " --epicloot");
             try
             {
-                string first = Client(port, " --epicloot", "[1. Vorpal Sword]", "Slash = 100", Testing);
+                string first = Client(port, " --epicloot", "[1. Vorpal Sword]", "Slash = 100", "[7. Balance]", "BalanceVersion = 3", Testing);
                 string second = Client(port, " --epicloot", Testing);
                 Assert.Contains("Applied server-synced config.", first);
                 Assert.Contains("SwordVorpal L1: slash 85.5,", first.Substring(first.IndexOf("Applied server-synced config.")));
