@@ -96,7 +96,7 @@ namespace VorpalBlade
 
         internal static IEnumerable<string> ExtraUpgradeStations() =>
             Enumerable.Range(2, 2).Select(StationFor).Distinct()
-                .Where(s => s != StationFor(1));
+                .Where(s => s != StationFor(1) && CachedStation(s) != null);
 
         /// <summary>
         /// Extra recipes are told apart from the base recipe only by this name prefix.

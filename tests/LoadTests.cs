@@ -26,12 +26,12 @@ namespace Tests
             Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(InventoryGui), "DoCrafting")).Owners);
         }
 
-        // One start with an old balance, EpicLoot's own throw instead of the native one, and no test commands.
+        // One start with an old balance, EpicLoot's own throw instead of the native one, no test commands and a mis-named upgrade station.
         [Fact]
         public void OldBalanceResetsStatsOnceAndNativeThrowOffThrowsNothing()
         {
             string game = Processes.NewGame("[1. Vorpal Sword]", "Slash = 100", "[2. Freyrs Vorpal Sword]", "MaxInWorld = 2",
-                "[3. Recipe]", "CraftStationLevel = high", "CraftCost = SwordSilver:1, Silver:5", "[5. Testing]", "VerboseLogging = true",
+                "[3. Recipe]", "CraftStationLevel = high", "CraftCost = SwordSilver:1, Silver:5", "Upgrade3Station = nobench", "[5. Testing]", "VerboseLogging = true",
                 "[6. EpicLoot]", "NativeThrow = false", "FightsOnItsOwnSplashDamage = 0.9", "[7. Balance]", "BalanceVersion = 0");
             string output = Processes.Run("--game " + game + " --epicloot",
                 "vorpal_give 1", "spawn SwordVorpal", "equip SwordVorpal", "spawn Troll 1 6", "attack secondary", "wait 1", "inventory");
@@ -49,6 +49,7 @@ namespace Tests
             Assert.Contains("{\"Type\":\"Throwable\"},{\"Type\":\"RecallWeapon\"}", output);
             Assert.DoesNotContain("Troll takes", output);
             Assert.Contains("SwordVorpal: Vorpal Sword L1 x1 (in hand)", output);
+            Assert.DoesNotContain("Recipe_SwordVorpal_Upgrade_nobench", output);
         }
 
         [Fact]
