@@ -76,6 +76,7 @@ namespace VorpalBlade
             string which = args.Length > 0 ? args[0].ToLowerInvariant() : "all";
             if (!new[] { "all", "1", "2", "3", "freyr", "gems" }.Contains(which)) { Console.instance.Print(Help); return; }
             var inv = player.GetInventory();
+            bool failed = false;
 
             void Give(string label, string prefab, int amount)
             {
@@ -83,6 +84,7 @@ namespace VorpalBlade
                 // still needs one made or given separately.
                 if (Diag.IsOurPrefabName(prefab)) return; // our own swords are never given
                 bool ok = inv.AddItem(prefab, amount, 1, 0, 0L, "", false, false) != null;
+                failed |= !ok;
                 Diag.Log($"vorpal_mats {label} {prefab} x{amount}: " +
                          (ok ? "ok" : "FAILED (full inventory or bad prefab name)"));
             }
@@ -111,7 +113,7 @@ namespace VorpalBlade
                             Give(r.m_item.name, req.m_resItem.name, req.m_amount);
             }
 
-            Console.instance.Print($"Gave materials ({which}). See LogOutput.log for details.");
+            Console.instance.Print(failed ? $"Some materials ({which}) could not be given: inventory full or bad prefab name." : $"Gave materials ({which}). See LogOutput.log for details.");
         }
     }
 

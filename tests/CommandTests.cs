@@ -27,6 +27,9 @@ namespace Tests
             Assert.Contains("Usage: vorpal_mats", World.Run("vorpal_mats 1", "vorpal_mats freyr", "vorpal_mats gem"));
             Assert.Equal(new[] { "SwordSilver x1", "Silver x20", "Guck x10", "FreezeGland x5", "FlametalNew x15", "Eitr x10", "Upgrader6Weapon x1" },
                 World.Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack));
+            // A full bag takes no black metal: the command says so instead of "Gave materials".
+            for (int i = 0; i < 25; i++) World.Player.GetInventory().AddItem("SwordSilver", 1, 1, 0, 0L, "", false, false);
+            Assert.Contains("Some materials (2) could not be given", World.Run("vorpal_mats 2"));
         }
 
         [Fact]
