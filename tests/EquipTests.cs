@@ -28,6 +28,8 @@ namespace Tests
             Assert.Equal(13.5f, Bonus().Blocking, 3);
             World.Player.EquipItem(inventory.AddItem("SwordFreyrsVorpal", 1, 4, 0, 0L, "", false, false));
             Assert.Equal((23.4f, 22.5f), Bonus());
+            // Armor above half the damage leaves damage² / (4 × armor): 20 slash against 23.4 leaves 4.3.
+            Assert.Contains("Viking takes 4.3 damage", World.Run("spawn Greyling", "hit"));
             World.Player.UnequipItem(World.Item("SwordFreyrsVorpal"));
             Assert.Equal((0f, 0f), Bonus());
         }

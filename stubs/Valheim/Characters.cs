@@ -35,7 +35,7 @@ public class Character : MonoBehaviour
 
     public int GetLevel() => m_level;
 
-    // Each star above level 1 doubles the creature's health.
+    // The base health times the level: a one-star creature (level 2) has twice as much, a two-star one three times.
     public float GetMaxHealth() => m_health * m_level;
 
     public float GetHealth() => m_currentHealth;

@@ -220,8 +220,13 @@ public class HitData
         m_damage.m_damage = plain;
     }
 
-    // Body armor takes its value off the blockable damage the same way.
-    public void ApplyArmor(float armor) => BlockDamage(armor);
+    // Body armor takes its value off the blockable damage while it is below half of it; from there on
+    // the damage left is damage² / (4 × armor), as in the game.
+    public void ApplyArmor(float armor)
+    {
+        float blockable = GetTotalBlockableDamage();
+        BlockDamage(armor < blockable / 2f ? armor : blockable - Mathf.Clamp01(blockable / (armor * 4f)) * blockable);
+    }
 }
 
 public class Skills : MonoBehaviour
