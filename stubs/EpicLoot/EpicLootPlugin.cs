@@ -15,6 +15,7 @@ using HarmonyLib;
 namespace EpicLoot
 {
     [BepInPlugin(Guid, "Epic Loot", Version)]
+    [BepInDependency("com.jotunn.jotunn")]
     public class EpicLootPlugin : BaseUnityPlugin
     {
         internal const string Guid = "randyknapp.mods.epicloot";
