@@ -51,7 +51,7 @@ namespace Start
                 return 2;
             }
             Boot(options);
-            if (options.Mode == ZNet.Mode.Dedicated) Serve();
+            if (options.Mode != ZNet.Mode.Client && options.Port > 0) Serve(options.Mode == ZNet.Mode.Host);
             else Play(System.Console.In);
             return 0;
         }
@@ -88,14 +88,16 @@ namespace Start
             while (!Game.Quit && (line = input.ReadLine()) != null) Execute(line);
         }
 
-        // A dedicated server keeps running, taking console lines when they come, until it is told to quit.
-        private static void Serve()
+        // A dedicated server, or a host that others join, keeps running, taking console lines when they come,
+        // until it is told to quit; a host quits when its input ends.
+        private static void Serve(bool quitAtEnd)
         {
             var lines = new ConcurrentQueue<string>();
             new Thread(() =>
             {
                 string line;
                 while ((line = System.Console.In.ReadLine()) != null) lines.Enqueue(line);
+                if (quitAtEnd) lines.Enqueue("quit");
             }) { IsBackground = true }.Start();
             while (!Game.Quit)
             {

@@ -1,4 +1,4 @@
-// A dedicated server with clients, each a start of its own: the config sync and "there is only one" across peers (jobs 6, 10, 18).
+// A dedicated server (or a host) with clients, each a start of its own: the config sync and "there is only one" across peers (jobs 6, 10, 18).
 using System.Diagnostics;
 using Xunit;
 
@@ -37,6 +37,22 @@ namespace Tests
             finally
             {
                 server.Kill();
+            }
+        }
+
+        // A host that others join keeps its world running while its own player waits for input.
+        [Fact]
+        public void AHostWithAPortServesItsClients()
+        {
+            int port = Processes.NextPort();
+            using Process host = Processes.Launch("--game " + Processes.NewGame(Testing) + " --port " + port);
+            try
+            {
+                Assert.Contains("Applied server-synced config.", Client(port, "", Testing));
+            }
+            finally
+            {
+                host.Kill();
             }
         }
 
