@@ -265,12 +265,10 @@ namespace VorpalBlade
 
         private static void AddTranslations()
         {
-            var english = LocalizationManager.Instance.GetLocalization();
-            var e = "English";
-            english.AddTranslation(ref e, Variants.Translations());
             var localization = LocalizationManager.Instance.GetLocalization();
-            var eng = "English";
-            localization.AddTranslation(ref eng, new Dictionary<string, string>
+            var english = "English";
+            localization.AddTranslation(ref english, Variants.Translations());
+            localization.AddTranslation(ref english, new Dictionary<string, string>
             {
                 { VorpalNameToken.TrimStart('$'), VorpalName },
                 { VorpalDescToken.TrimStart('$'), VorpalDesc + UpgradeStationLine() },
