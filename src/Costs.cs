@@ -63,7 +63,7 @@ namespace VorpalBlade
         {
             // Qualities below 1 fall back to the craft spec. Qualities of 4 and above return the
             // Freyr craft cost instead.
-            if (quality < 4) return VorpalSpecs()[Math.Max(1, Math.Min(3, quality)) - 1];
+            if (quality <= Plugin.VorpalMaxQuality) return VorpalSpecs()[Math.Max(1, Math.Min(Plugin.VorpalMaxQuality, quality)) - 1];
             return Plugin.FreyrCost.Value;
         }
 
@@ -90,12 +90,12 @@ namespace VorpalBlade
         }
 
         internal static IEnumerable<string> AllStationNames() =>
-            Enumerable.Range(1, 3).Select(StationFor)
+            Enumerable.Range(1, Plugin.VorpalMaxQuality).Select(StationFor)
                 .Concat(new[] { Plugin.FreyrStation.Value.Trim() })
                 .Distinct();
 
         internal static IEnumerable<string> ExtraUpgradeStations() =>
-            Enumerable.Range(2, 2).Select(StationFor).Distinct()
+            Enumerable.Range(2, Plugin.VorpalMaxQuality - 1).Select(StationFor).Distinct()
                 .Where(s => s != StationFor(1) && CachedStation(s) != null);
 
         /// <summary>
@@ -141,14 +141,14 @@ namespace VorpalBlade
         {
             var table = new Dictionary<string, int[]>();
             string[] specs = VorpalSpecs();
-            for (int q = 1; q <= 3; q++)
+            for (int q = 1; q <= Plugin.VorpalMaxQuality; q++)
             {
                 foreach (var kv in Parse(specs[q - 1]))
                 {
                     // Craft "Iron:10" with L2 "Iron:5, Silver:2" gives Iron [_,10,5,0] and Silver
                     // [_,0,2,0].
                     if (!table.TryGetValue(kv.Key, out int[] row))
-                        table[kv.Key] = row = new int[4];
+                        table[kv.Key] = row = new int[Plugin.VorpalMaxQuality + 1];
                     row[q] = kv.Value;
                 }
             }
@@ -338,7 +338,7 @@ namespace VorpalBlade
             // Outside 1-3 the amount is 0, but true is still returned, so the caller's result
             // becomes 0. A material dropped from the table since its requirement was built returns
             // false, and the game's own amount stands.
-            amount = quality >= 1 && quality <= 3 ? row[quality] : 0;
+            amount = quality >= 1 && quality <= Plugin.VorpalMaxQuality ? row[quality] : 0;
             return true;
         }
     }

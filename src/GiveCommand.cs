@@ -31,7 +31,7 @@ namespace VorpalBlade
             if (int.TryParse(arg, out var level))
             {
                 prefab = "SwordVorpal";
-                quality = Mathf.Clamp(level, 1, 3);
+                quality = Mathf.Clamp(level, 1, Plugin.VorpalMaxQuality);
             }
             else if (arg == "freyr")
             {
@@ -92,7 +92,7 @@ namespace VorpalBlade
             // Each level is handed out on its own. With "all", a material named at all three
             // levels arrives in three stacks that add up to the sum. Repeats within one spec are
             // already summed by Costs.Parse.
-            for (int q = 1; q <= 3; q++)
+            for (int q = 1; q <= Plugin.VorpalMaxQuality; q++)
                 if (which == "all" || which == q.ToString())
                     foreach (var kv in Costs.Parse(Costs.SpecFor(q)))
                         Give($"L{q}", kv.Key, kv.Value);

@@ -426,8 +426,8 @@ namespace VorpalBlade
                 // Gem variants
                 Variants.AddItems(se);
 
-                Log.LogInfo("Added " + VorpalPrefab + ": " + Diag.StatsAt(shared, 1) + " ... " + Diag.StatsAt(shared, 3));
-                Log.LogInfo("Added " + FreyrPrefab + ": " + Diag.StatsAt(freyrShared, 1) + " ... " + Diag.StatsAt(freyrShared, 4));
+                Log.LogInfo("Added " + VorpalPrefab + ": " + Diag.StatsAt(shared, 1) + " ... " + Diag.StatsAt(shared, VorpalMaxQuality));
+                Log.LogInfo("Added " + FreyrPrefab + ": " + Diag.StatsAt(freyrShared, 1) + " ... " + Diag.StatsAt(freyrShared, FreyrMaxQuality));
             }
             catch (Exception ex)
             {
