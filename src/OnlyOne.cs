@@ -417,13 +417,13 @@ namespace VorpalBlade
         // Returns false if the crafting panel is gone.
         static bool ResumeCraft(Player player)
         {
-            var inv = InventoryGui.instance;
-            if (player == null || inv == null || !InventoryGui.IsVisible()) return false;
-            var trav = Traverse.Create(inv);
+            var gui = InventoryGui.instance;
+            if (player == null || gui == null || !InventoryGui.IsVisible()) return false;
+            var trav = Traverse.Create(gui);
             if (!Costs.IsFreyrRecipe(trav.Field<Recipe>("m_craftRecipe").Value) ||
                 trav.Field<ItemDrop.ItemData>("m_craftUpgradeItem").Value != null) return false;
             Diag.Log("Forge: server granted serial " + _granted + "; forging now.");
-            AccessTools.Method(typeof(InventoryGui), "DoCrafting").Invoke(inv, new object[] { player });
+            AccessTools.Method(typeof(InventoryGui), "DoCrafting").Invoke(gui, new object[] { player });
             return true;
         }
 
