@@ -26,10 +26,11 @@ namespace Tests
             World.Player.EquipItem(inventory.AddItem("SwordVorpal", 1, 2, 0, 0L, "", false, false));
             Assert.Equal(12.6f, Bonus().Armor, 3);
             Assert.Equal(13.5f, Bonus().Blocking, 3);
+            // Armor above half the damage leaves damage² / (4 × armor): 20 slash against 12.6 leaves 7.9.
+            Assert.Contains("Viking takes 7.9 damage", World.Run("spawn Greyling", "hit"));
+            // A Freyr's given with no serial reverts at the next periodic check, so no game time passes before its bonus is read.
             World.Player.EquipItem(inventory.AddItem("SwordFreyrsVorpal", 1, 4, 0, 0L, "", false, false));
             Assert.Equal((23.4f, 22.5f), Bonus());
-            // Armor above half the damage leaves damage² / (4 × armor): 20 slash against 23.4 leaves 4.3.
-            Assert.Contains("Viking takes 4.3 damage", World.Run("spawn Greyling", "hit"));
             World.Player.UnequipItem(World.Item("SwordFreyrsVorpal"));
             Assert.Equal((0f, 0f), Bonus());
         }
