@@ -393,7 +393,6 @@ public class Attack
         if (m_attackProjectile == null || m_weapon == null) return;
         Vector3 origin = m_character.transform.position + Vector3.up * 1.5f;
         GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, origin, Quaternion.identity);
-        go.transform.position = origin;
         Projectile projectile = m_lastProjectile = go.GetComponent<Projectile>();
         projectile.Setup(m_character, Vector3.forward * m_projectileVel, -1f, MakeHit(), m_weapon, null);
         if (m_consumeItem) projectile.m_spawnItem = m_weapon;

@@ -314,8 +314,7 @@ public class OfferingBowl : MonoBehaviour
         }
         user.GetInventory().RemoveItem(item.m_shared.m_name, m_bossItems);
         m_fuelAddedEffects.Create(transform.position, transform.rotation);
-        GameObject boss = Instantiate(m_bossPrefab, transform.position + Vector3.forward * 5f, Quaternion.identity);
-        boss.transform.position = transform.position + Vector3.forward * 5f;
+        Instantiate(m_bossPrefab, transform.position + Vector3.forward * 5f, Quaternion.identity);
         player?.Message(MessageHud.MessageType.Center, "The offering is accepted");
         return true;
     }
